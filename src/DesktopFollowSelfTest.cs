@@ -32,9 +32,9 @@ public static class DesktopFollowSelfTest
         var startThread = 0;
         var continuationThreads = new List<int>();
         var loop = DesktopBoundLoop.RunAsync(
-            name: "rd-desktopfollowtest",
-            start: () => startThread = Environment.CurrentManagedThreadId,
-            body: async () =>
+            threadName: "rd-desktopfollowtest",
+            onThreadStart: () => startThread = Environment.CurrentManagedThreadId,
+            asyncBody: async () =>
             {
                 // Pump-shaped bodies suspend/resume constantly — every one
                 // of these continuations must stay on the worker thread.
@@ -79,9 +79,9 @@ public static class DesktopFollowSelfTest
             // Bind + query on a dispatcher thread (mirrors the real
             // agent loops: wrappers queried by their owning thread).
             DesktopBoundLoop.RunAsync(
-                name: "rd-desktopfollowtest-2",
-                start: () => { },
-                body: () =>
+                threadName: "rd-desktopfollowtest-2",
+                onThreadStart: () => { },
+                asyncBody: () =>
                 {
                     tracker.BindToCurrentThread();
                     var cur = tracker.CurrentDesktopName;

@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
-using RemoteDesk.Agent.Capture.DirectX;
 
 namespace RemoteDesk.Agent.Capture;
 

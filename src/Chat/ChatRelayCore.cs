@@ -7,18 +7,6 @@ using System.Text.Json;
 
 namespace RemoteDesk.Agent.Chat;
 
-// One effect the host must carry out. Returned from every entry point so the core stays a
-// pure state machine which takes no locked dependency on the pipe or the tunnel.
-public readonly record struct ServerOut(string Json, long Seq, int Ack, string? Cmid);
-
-public sealed class ChatEffects
-{
-    public List<ServerOut> ToServer { get; } = new();
-    public List<string> ToHelper { get; } = new();
-    public bool ArmCloseTimer;
-    public bool CancelCloseTimer;
-}
-
 // The agent end of the chat. It owns the authoritative transcript and speaks two dialects:
 // SERVER (open/msg/close/ack/reject/sync/clear) and HELPER (short ops on the chat pipe).
 // The core is lock-guarded - both transports call in from their own threads, and every

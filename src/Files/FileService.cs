@@ -403,7 +403,7 @@ public sealed class FileService : IDisposable
             // A directory path also gets "not a file".
             if (!File.Exists(full)) { await SendErrAsync(hdr.TransferId, "not a file: " + full, send, ct); return; }
 
-            await using var fs = new FileStream(full, FileMode.Open, FileAccess.Read, FileShare.Read);
+            using var fs = new FileStream(full, FileMode.Open, FileAccess.Read, FileShare.Read);
             // Size is read once at open and sent in both meta and eof.
             long size = fs.Length;
 

@@ -557,9 +557,9 @@ static class UpdateManager
         // Cancellation after 240 s surfaces as an exception, which the caller reports as a
         // download failure.
         var dl = bodyCts.Token;
-        await using var src = await resp.Content.ReadAsStreamAsync(dl).ConfigureAwait(false);
+        using var src = await resp.Content.ReadAsStreamAsync(dl).ConfigureAwait(false);
         // FileMode.Create truncates a leftover file with the same name.
-        await using var dst = new FileStream(stagedPath, FileMode.Create, FileAccess.Write, FileShare.None);
+        using var dst = new FileStream(stagedPath, FileMode.Create, FileAccess.Write, FileShare.None);
         var buf = new byte[81920];
         long total = 0;
         int n;
@@ -600,7 +600,7 @@ static class UpdateManager
 
     static async Task<string> ComputeFileHashAsync(string path)
     {
-        await using var fs = File.OpenRead(path);
+        using var fs = File.OpenRead(path);
         using var sha = SHA256.Create();
         var bytes = await sha.ComputeHashAsync(fs).ConfigureAwait(false);
         return Convert.ToHexString(bytes).ToLowerInvariant();
