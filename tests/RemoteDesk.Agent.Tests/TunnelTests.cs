@@ -1,0 +1,82 @@
+using System.Security.Cryptography;
+using System.Text.Json;
+using RemoteDesk.Agent.Service;
+using Xunit;
+
+namespace RemoteDesk.Agent.Tests;
+
+/// The service host's jobs, the agent exe against the broker stand-in: enrollment, files, inventory.
+public class TunnelTests
+{
+    [Fact]
+    public void First_start_enrolls_with_the_token_and_the_restart_authenticates_with_the_secret()
+    {
+        using var rig = new AgentRig();
+        rig.StartAgent();
+        var hello = Json(rig.WaitForBroker(l => l.StartsWith("<- Hello")));
+        Assert.Equal("tok1", hello.GetProperty("enrollToken").GetString());
+        using (var exe = File.OpenRead(AgentRig.AgentExe))
+            Assert.Equal(BitConverter.ToString(SHA256.Create().ComputeHash(exe)).Replace("-", "").ToLowerInvariant(),
+                hello.GetProperty("agentExeHash").GetString());
+        string secret = Json(rig.WaitForBroker(l => l.StartsWith("-> AuthResult"))).GetProperty("deviceSecret").GetString()!;
+
+        rig.WaitForAgent(l => l.Contains("AUTH: enrolled"));
+        var cfg = JsonDocument.Parse(File.ReadAllText(Path.Combine(rig.DataDir, "config.json"))).RootElement;
+        Assert.Equal(secret, cfg.GetProperty("deviceSecret").GetString());
+        Assert.Equal(JsonValueKind.Null, cfg.GetProperty("enrollToken").ValueKind);
+
+        rig.StopAgent();
+        rig.StartAgent();
+        var again = Json(rig.WaitForBroker(l => l.StartsWith("<- Hello"), after: 1));
+        Assert.Equal(secret, again.GetProperty("deviceSecret").GetString());
+        Assert.False(again.TryGetProperty("enrollToken", out _));
+        Assert.Contains("\"ok\":true", rig.WaitForBroker(l => l.StartsWith("-> AuthResult"), after: 1));
+
+        rig.StopBroker();
+        rig.WaitForAgent(l => l.Contains("reconnecting in 4s"));
+        rig.StartBroker();
+        rig.WaitForBroker(l => l.StartsWith("<- Hello"), after: 2, ms: 30000);
+
+        rig.Send("Inventory", "{}", "channel=5");
+        var inv = Json(rig.WaitForBroker(l => l.StartsWith("<- Inventory ch=5")));
+        Assert.Equal(TunnelClientInstance(again), inv.GetProperty("instanceId").GetString());
+        Assert.True(inv.GetProperty("drives").GetArrayLength() > 0);
+    }
+
+    [Fact]
+    public void A_wrong_token_is_refused_and_the_agent_retries()
+    {
+        using var rig = new AgentRig(token: "tok1", agentToken: "nope");
+        rig.StartAgent();
+        Assert.Contains("\"ok\":false", rig.WaitForBroker(l => l.StartsWith("-> AuthResult")));
+        rig.WaitForAgent(l => l.Contains("AUTH: server REJECTED"));
+        rig.WaitForBroker(l => l.StartsWith("-> AuthResult"), after: 1, ms: 10000);
+        Assert.DoesNotContain("deviceSecret\": \"", File.ReadAllText(Path.Combine(rig.DataDir, "config.json")));
+    }
+
+    [Fact]
+    public void A_file_uploaded_through_the_dispatcher_downloads_with_the_same_sha256()
+    {
+        using var rig = new AgentRig();
+        rig.StartAgent();
+        string path = Path.Combine(rig.DataDir, "up.txt").Replace("\\", "\\\\");
+        string sha = Sha("hello");
+        rig.Send("File", $"{{\"path\":\"{path}\",\"size\":5}}", "op=1&transfer=7");
+        rig.Send("File", "hello", "op=2&transfer=7&meta=" + Uri.EscapeDataString("{\"seq\":0}"));
+        rig.Send("File", $"{{\"sha256\":\"{sha}\"}}", "op=3&transfer=7");
+        Assert.Contains("\"ok\":true", rig.WaitForBroker(l => l.StartsWith("<- File ch=7 op=3")));
+        Assert.Equal("hello", File.ReadAllText(Path.Combine(rig.DataDir, "up.txt")));
+
+        rig.Send("File", $"{{\"path\":\"{path}\"}}", "op=6&transfer=8");
+        Assert.Contains(sha, rig.WaitForBroker(l => l.StartsWith("<- File ch=8 op=3")));
+        Assert.Equal("hello", File.ReadAllText(Path.Combine(rig.OutDir, "file-8.bin")));
+    }
+
+    private static string TunnelClientInstance(JsonElement hello) => hello.GetProperty("instanceId").GetString()!;
+
+    internal static string Sha(string s) =>
+        BitConverter.ToString(SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(s))).Replace("-", "").ToLowerInvariant();
+
+    /// The JSON at the end of a broker line ("<- Type ch=N {...}").
+    internal static JsonElement Json(string line) => JsonDocument.Parse(line.Substring(line.IndexOf('{'))).RootElement;
+}
