@@ -351,7 +351,7 @@ internal sealed class ChatForm : Form
         RefreshUi();
         UpdateTray();
         if (conv is not null)
-            _sendJson(JsonSerializer.Serialize(new { type = "dismissed", id = conv }));
+            _sendJson(JsonSerializer.Serialize(new { op = "dismissed", conv }));
     }
 
     // ────────────────────────────────────────────────────────── reports
@@ -375,7 +375,7 @@ internal sealed class ChatForm : Form
         // the tray alone.
         if (!_model.HasPendingReports(seen, focused)) return;
         foreach (var report in _model.TakeSeenReports(seen, focused))
-            _sendJson(JsonSerializer.Serialize(new { type = "seen", id = report.Conv, seq = report.Seq, state = report.State }));
+            _sendJson(JsonSerializer.Serialize(new { op = "seen", conv = report.Conv, seq = report.Seq, state = report.State }));
         UpdateTray();
     }
 

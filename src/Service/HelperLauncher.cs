@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using Microsoft.Extensions.Hosting.WindowsServices;
+using RemoteDesk.Agent.Native;
 
 namespace RemoteDesk.Agent.Service;
 
@@ -11,18 +13,35 @@ internal enum HelperToken { User, Service }
 /// </summary>
 internal static class HelperLauncher
 {
+    private static readonly bool AsService = OperatingSystem.IsWindows() && WindowsServiceHelpers.IsWindowsService();
+
+    /// <summary>The session the user helper goes to: as a service, the console session while a user is
+    /// logged on to it (null otherwise); run from a console, this process's own (0).</summary>
+    public static uint? UserSession() =>
+        !AsService ? 0 : SessionNative.ActiveConsoleSession() is { } s && SessionNative.SessionUserName(s) != null ? s : null;
+
     /// <summary>The new helper's process, or null when it could not be started (logged).</summary>
     public static Process? Start(string argument, HelperToken token, uint? sessionId, Action<string> log)
     {
         string exe = Environment.ProcessPath!;
         try
         {
-            var psi = Type.GetType("Mono.Runtime") != null
-                ? new ProcessStartInfo("mono", $"\"{exe}\" {argument}")
-                : new ProcessStartInfo(exe, argument);
-            psi.UseShellExecute = false;
-            var p = Process.Start(psi);
-            log($"helper: started {argument} (pid {p?.Id})");
+            Process? p;
+            if (AsService)
+            {
+                uint? session = sessionId ?? SessionNative.ActiveConsoleSession();
+                int? pid = session is { } s ? SessionNative.StartInSession($"\"{exe}\" {argument}", s, token == HelperToken.Service, log) : null;
+                p = pid is { } id ? Process.GetProcessById(id) : null;
+            }
+            else
+            {
+                var psi = Type.GetType("Mono.Runtime") != null
+                    ? new ProcessStartInfo("mono", $"\"{exe}\" {argument}")
+                    : new ProcessStartInfo(exe, argument);
+                psi.UseShellExecute = false;
+                p = Process.Start(psi);
+            }
+            log($"helper: started {argument} (pid {p?.Id.ToString() ?? "none"})");
             return p;
         }
         catch (Exception ex)

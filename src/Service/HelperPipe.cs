@@ -130,9 +130,11 @@ internal sealed class HelperPipeServer
                 NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             try
             {
-                await pipe.WaitForConnectionAsync(ct).ConfigureAwait(false);
+                // Mono's wait does not watch the token; disposing the pipe ends it.
+                using (ct.Register(pipe.Dispose))
+                    await pipe.WaitForConnectionAsync(ct).ConfigureAwait(false);
             }
-            catch (OperationCanceledException)
+            catch (Exception) when (ct.IsCancellationRequested)
             {
                 pipe.Dispose();
                 return;
