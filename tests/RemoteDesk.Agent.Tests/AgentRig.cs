@@ -78,7 +78,7 @@ internal sealed class AgentRig : IDisposable
     /// <summary>The first broker line past the first <paramref name="after"/> matches that matches.</summary>
     public string WaitForBroker(Func<string, bool> match, int after = 0, int ms = 20000) => WaitFor(BrokerLines, match, ms, after);
 
-    public string WaitForAgent(Func<string, bool> match, int ms = 20000) => WaitFor(AgentLines, match, ms);
+    public string WaitForAgent(Func<string, bool> match, int after = 0, int ms = 20000) => WaitFor(AgentLines, match, ms, after);
 
     private string WaitFor(List<string> lines, Func<string, bool> match, int ms, int after = 0)
     {

@@ -1,0 +1,56 @@
+using System.Text;
+using System.Text.Json;
+using RemoteDesk.Agent.Chat;
+using RemoteDesk.Agent.Helper;
+using RemoteDesk.Agent.Screenshot;
+using RemoteDesk.Agent.Service;
+using Xunit;
+
+namespace RemoteDesk.Agent.Tests;
+
+/// The user helper's jobs: the pipe, chat between the broker and the helper's model, screenshots.
+public class HelperTests
+{
+    [Fact]
+    public async Task Ipctest_passes()
+    {
+        var lines = new List<string>();
+        Assert.Equal(0, await IpcSelfTest.RunAsync(lines.Add));
+        Assert.Contains("IPCTEST: PASS", lines.Last());
+    }
+
+    [Fact]
+    public async Task Chat_reaches_the_helpers_model_and_its_reply_and_receipts_reach_the_broker()
+    {
+        using var rig = new AgentRig();
+        rig.StartAgent();
+        // The agent's own helper attaches first; this client then takes its place as the user helper.
+        rig.WaitForAgent(l => l.Contains("pipe: user helper attached"));
+        using var helper = await HelperPipe.ConnectAsync("user", 5000, CancellationToken.None);
+        await helper.SendAsync(ChatFrame("{\"op\":\"hello\"}"), CancellationToken.None);
+        rig.WaitForAgent(l => l.Contains("pipe: user helper attached"), after: 1);
+
+        var model = new ChatSessionModel();
+        rig.Send("Chat", "{\"op\":\"open\",\"conv\":\"c1\",\"name\":\"Alice\",\"org\":\"Acme\"}");
+        rig.Send("Chat", "{\"op\":\"msg\",\"conv\":\"c1\",\"seq\":1,\"text\":\"Hello there\",\"new\":true}");
+        while (!model.Lines.Any(l => l.Text == "Hello there"))
+            model.Apply((await helper.ReceiveAsync(CancellationToken.None))!.Value.Payload.Span);
+        Assert.Equal("Alice - Acme", model.Title);
+        Assert.Contains("\"state\":\"delivered\"", rig.WaitForBroker(l => l.StartsWith("<- Chat") && l.Contains("\"op\":\"ack\"")));
+
+        foreach (var seen in model.TakeSeenReports(visible: true, foreground: true))
+            await helper.SendAsync(ChatFrame(JsonSerializer.Serialize(new { op = "seen", conv = seen.Conv, seq = seen.Seq, state = seen.State })), CancellationToken.None);
+        Assert.Contains("\"state\":\"read\"", rig.WaitForBroker(l => l.StartsWith("<- Chat") && l.Contains("\"state\":\"read\"")));
+
+        await helper.SendAsync(ChatFrame(model.BuildReply("Thanks!")!), CancellationToken.None);
+        var reply = TunnelTests.Json(rig.WaitForBroker(l => l.StartsWith("<- Chat") && l.Contains("\"op\":\"reply\"")));
+        Assert.Equal("Thanks!", reply.GetProperty("text").GetString());
+        Assert.Equal(Environment.UserName, reply.GetProperty("winUser").GetString());
+
+        rig.Send("Chat", $"{{\"op\":\"ack\",\"conv\":\"c1\",\"cmid\":\"{reply.GetProperty("cmid").GetString()}\",\"seq\":2}}");
+        while (!model.Lines.Any(l => l.Text == "Thanks!" && !l.FromOperator))
+            model.Apply((await helper.ReceiveAsync(CancellationToken.None))!.Value.Payload.Span);
+    }
+
+    private static Frame ChatFrame(string json) => new(FrameType.Chat, 0, Encoding.UTF8.GetBytes(json));
+}
