@@ -69,7 +69,7 @@ internal static class HelperProgram
         try
         {
             Application.EnableVisualStyles();
-            var tray = new TrayIcon(log);
+            var tray = new TrayIcon();
             var form = new ChatForm(log, tray,
                 json => _ = conn.SendAsync(new Frame(FrameType.Chat, 0, Encoding.UTF8.GetBytes(json)), ct), inbox);
             tray.OpenChat += form.UserOpen;
