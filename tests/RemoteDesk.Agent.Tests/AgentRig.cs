@@ -24,11 +24,11 @@ internal sealed class AgentRig : IDisposable
     private Process? _agent;
     private static readonly HttpClient Http = new();
 
-    public AgentRig(string token = "tok1", string? agentToken = null, string? extraConfig = null)
+    public AgentRig(string token = "tok1", string? agentToken = null, string? extraConfig = null, string? agentExe = null)
     {
         File.WriteAllText(Path.Combine(DataDir, "config.json"),
             $"{{\"server\":\"ws://127.0.0.1:{Port}\",\"enrollToken\":\"{agentToken ?? token}\"{extraConfig}}}");
-        _brokerArgs = $"\"{BrokerDll}\" --token {token} --out \"{OutDir}\" --port {Port}";
+        _brokerArgs = $"\"{BrokerDll}\" --token {token} --out \"{OutDir}\" --port {Port}" + (agentExe is null ? "" : $" --agent-exe \"{agentExe}\"");
         _broker = Launch("dotnet", _brokerArgs, BrokerLines);
         WaitFor(BrokerLines, l => l.StartsWith("broker: listening"), 20000);
     }
@@ -70,7 +70,11 @@ internal sealed class AgentRig : IDisposable
 
     public void StopAgent()
     {
-        if (_agent is { HasExited: false }) { _agent.Kill(); _agent.WaitForExit(10000); }
+        if (_agent is not { HasExited: false }) return;
+        // The helpers it started go with it.
+        Process.Start("pkill", "-KILL -P " + _agent.Id)!.WaitForExit();
+        _agent.Kill();
+        _agent.WaitForExit(10000);
     }
 
     public int Count(Func<string, bool> match) { lock (BrokerLines) return BrokerLines.Count(match); }

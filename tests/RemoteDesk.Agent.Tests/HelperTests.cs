@@ -52,5 +52,29 @@ public class HelperTests
             model.Apply((await helper.ReceiveAsync(CancellationToken.None))!.Value.Payload.Span);
     }
 
+    [Fact]
+    public void A_screenshot_comes_back_from_the_helper_the_interval_refuses_the_next_and_a_killed_helper_returns()
+    {
+        using var rig = new AgentRig();
+        rig.StartAgent();
+        rig.WaitForAgent(l => l.Contains("pipe: user helper attached"));
+        rig.Send("Tool", "{\"tool\":\"screenshot\",\"requestId\":\"s1\",\"maxDim\":640,\"notice\":false}", "channel=2");
+        var data = TunnelTests.Json(rig.WaitForBroker(l => l.StartsWith("<- Tool ch=2") && l.Contains("s1"))).GetProperty("data");
+        var monitor = data.GetProperty("monitors")[0];
+        var screen = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
+        Assert.Equal((screen.Width, screen.Height), (monitor.GetProperty("w").GetInt32(), monitor.GetProperty("h").GetInt32()));
+        using (var jpeg = System.Drawing.Image.FromStream(new MemoryStream(Convert.FromBase64String(monitor.GetProperty("jpegB64").GetString()!))))
+            Assert.Equal((640, (int)Math.Round(640.0 * screen.Height / screen.Width)), (jpeg.Width, jpeg.Height));
+        Assert.Contains(data.GetProperty("state").GetString(), new[] { "ok", "black" });
+
+        rig.Send("Tool", "{\"tool\":\"screenshot\",\"requestId\":\"s2\"}", "channel=2");
+        Assert.Contains("rate_limited", rig.WaitForBroker(l => l.StartsWith("<- Tool ch=2") && l.Contains("s2")));
+
+        // A helper that exits is started again (the relay's no_helper answer meanwhile is ScreenshotTests').
+        System.Diagnostics.Process.Start("pkill", "-f -- \"RemoteDesk.Agent.exe --helper$\"")!.WaitForExit();
+        rig.WaitForAgent(l => l.Contains("pipe: user helper detached"));
+        rig.WaitForAgent(l => l.Contains("pipe: user helper attached"), after: 1);
+    }
+
     private static Frame ChatFrame(string json) => new(FrameType.Chat, 0, Encoding.UTF8.GetBytes(json));
 }
