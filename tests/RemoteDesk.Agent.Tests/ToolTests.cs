@@ -162,11 +162,14 @@ public class FlagsJobTests : IDisposable
     {
         Directory.CreateDirectory(_data);
         Environment.SetEnvironmentVariable("REMOTEDESK_AGENT_DATA", _data);
+        // config-set restarts the service through sc.exe: here, a service folder of its own that holds none.
+        Environment.SetEnvironmentVariable("SC_STUB_DIR", _data);
     }
 
     public void Dispose()
     {
         Environment.SetEnvironmentVariable("REMOTEDESK_AGENT_DATA", null);
+        Environment.SetEnvironmentVariable("SC_STUB_DIR", null);
         try { Directory.Delete(_data, true); } catch (IOException) { }
     }
 
