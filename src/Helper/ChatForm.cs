@@ -153,7 +153,7 @@ internal sealed class ChatForm : Form
         RefreshUi();
     }
 
-    private static Icon? LoadIcon()
+    internal static Icon? LoadIcon()
     {
         try
         {

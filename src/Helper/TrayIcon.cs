@@ -19,7 +19,7 @@ internal sealed class TrayIcon : IDisposable
 
     public TrayIcon()
     {
-        _icon = LoadIcon();
+        _icon = ChatForm.LoadIcon();
         _notify.Icon = _icon ?? SystemIcons.Application;
         _menu.Items.Add(_open);
         _notify.ContextMenuStrip = _menu;
@@ -28,20 +28,6 @@ internal sealed class TrayIcon : IDisposable
         // The right button opens the menu, so only the left one opens the chat.
         _notify.MouseClick += (_, e) => { if (e.Button == MouseButtons.Left) OpenChat?.Invoke(); };
         _notify.Visible = true;
-    }
-
-    private static Icon? LoadIcon()
-    {
-        try
-        {
-            // A missing resource gives null and the tray keeps the application icon.
-            using var stream = typeof(TrayIcon).Assembly.GetManifestResourceStream("RemoteDesk.Agent.Helper.beltafen.ico");
-            return stream is null ? null : new Icon(stream);
-        }
-        catch
-        {
-            return null;
-        }
     }
 
     public void ShowChatBalloon(string title, string text) =>

@@ -137,7 +137,7 @@ internal sealed class AgentRig : IDisposable
         return dir;
     }
 
-    private static int FreePort()
+    public static int FreePort()
     {
         var l = new TcpListener(IPAddress.Loopback, 0);
         l.Start();

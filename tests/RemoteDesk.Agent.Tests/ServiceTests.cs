@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using RemoteDesk.Agent.Service;
 using Xunit;
 
@@ -39,7 +37,7 @@ public sealed class ServiceJobTests : IDisposable
     [Fact]
     public void Install_enrolls_from_the_file_and_creates_the_service_that_status_stop_and_uninstall_drive()
     {
-        int port = FreePort();
+        int port = AgentRig.FreePort();
         string pin = string.Join(":", Enumerable.Repeat("ab", 32));
         var (rc, output) = Agent("install", "--enroll", Enroll($"\"server\":\"WS://127.0.0.1:{port}/ws/agent\",\"enrollToken\":\"{Token}\",\"serverCertThumbprint\":\"{pin}\""));
         Assert.True(rc == 0, output);
@@ -63,7 +61,7 @@ public sealed class ServiceJobTests : IDisposable
     [Fact]
     public void RestartDetached_brings_up_a_new_agent_process()
     {
-        var (rc, output) = Agent("install", "--enroll", Enroll($"\"server\":\"ws://127.0.0.1:{FreePort()}\",\"enrollToken\":\"{Token}\""));
+        var (rc, output) = Agent("install", "--enroll", Enroll($"\"server\":\"ws://127.0.0.1:{AgentRig.FreePort()}\",\"enrollToken\":\"{Token}\""));
         Assert.True(rc == 0, output);
         int first = ServicePid();
 
@@ -131,14 +129,5 @@ public sealed class ServiceJobTests : IDisposable
     {
         try { return File.ReadAllText($"/proc/{pid}/stat").Split(')').Last().Trim()[0] is not ('Z' or 'X'); }
         catch (IOException) { return false; }
-    }
-
-    private static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
     }
 }
