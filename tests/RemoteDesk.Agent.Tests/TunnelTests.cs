@@ -44,13 +44,14 @@ public class TunnelTests
     }
 
     [Fact]
-    public void A_wrong_token_is_refused_and_the_agent_retries()
+    public void A_wrong_token_is_refused_and_the_agent_retries_with_a_growing_backoff()
     {
         using var rig = new AgentRig(token: "tok1", agentToken: "nope");
         rig.StartAgent();
         Assert.Contains("\"ok\":false", rig.WaitForBroker(l => l.StartsWith("-> AuthResult")));
         rig.WaitForAgent(l => l.Contains("AUTH: server REJECTED"));
         rig.WaitForBroker(l => l.StartsWith("-> AuthResult"), after: 1, ms: 10000);
+        rig.WaitForAgent(l => l.Contains("reconnecting in 4s"), ms: 10000);
         Assert.DoesNotContain("deviceSecret\": \"", File.ReadAllText(Path.Combine(rig.DataDir, "config.json")));
     }
 
