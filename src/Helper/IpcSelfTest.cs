@@ -89,12 +89,14 @@ internal static class IpcSelfTest
             using var conn = await HelperPipe.ConnectAsync("user", 5000, cts.Token);
             Console.WriteLine($"connected to {HelperPipe.Name} as the user helper");
             await conn.SendAsync(new Frame(FrameType.Chat, 0, Encoding.UTF8.GetBytes("{\"op\":\"hello\"}")), cts.Token);
-            while (await conn.ReceiveAsync(cts.Token) is { } f)
+            // The end of the time (or Ctrl+C) closes the pipe, which ends the read; Mono aborts on a cancelled pipe read.
+            using var close = cts.Token.Register(conn.Dispose);
+            while (await conn.ReceiveAsync(CancellationToken.None) is { } f)
                 Console.WriteLine($"<- {f.Type} ch={f.ChannelId} {Encoding.UTF8.GetString(f.Payload.ToArray())}");
             Console.WriteLine("the agent closed the pipe");
             return 0;
         }
-        catch (OperationCanceledException) { return 0; }
+        catch (Exception) when (cts.IsCancellationRequested) { return 0; }
         catch (Exception ex)
         {
             Console.WriteLine("ipcclient: " + ex.Message);

@@ -22,7 +22,8 @@ internal sealed class HelperHost
     private readonly SemaphoreSlim _recheck = new(0);
     private readonly object _effectsGate = new();
     private Task _effects = Task.CompletedTask;
-    private volatile HelperConnection? _user;
+    // Attached user helpers (the agent's own, or a diagnostic client); the newest is served.
+    private readonly List<HelperConnection> _users = new();
     private CancellationToken _ct;
 
     public HelperHost(Config cfg, Func<Frame, CancellationToken, Task<bool>> sendToServer, SessionChangeNotifier notifier, Action<string> log)
@@ -60,8 +61,8 @@ internal sealed class HelperHost
 
     private void OnAttached(HelperConnection conn)
     {
-        if (conn.Role == "user") _user = conn;
-        else _screens.OnHelperAttached(conn);
+        if (conn.Role != "user") _screens.OnHelperAttached(conn);
+        else lock (_users) _users.Add(conn);
     }
 
     private Task OnHelperFrameAsync(HelperConnection conn, Frame frame)
@@ -79,15 +80,19 @@ internal sealed class HelperHost
             _screens.OnHelperDetached(conn);
             return;
         }
-        if (_user != conn) return;
-        _user = null;
+        lock (_users)
+            if (!_users.Remove(conn) || _users.Count > 0) return;
         _chat.OnHelperDetached();
         Screenshots?.OnUserHelperDetached();
         Recheck();
     }
 
-    private async Task<bool> WriteToUserAsync(Frame frame) =>
-        _user is { } user && await user.SendAsync(frame, _ct).ConfigureAwait(false);
+    private async Task<bool> WriteToUserAsync(Frame frame)
+    {
+        HelperConnection? user;
+        lock (_users) user = _users.LastOrDefault();
+        return user != null && await user.SendAsync(frame, _ct).ConfigureAwait(false);
+    }
 
     // ---------------------------------------------------------------- chat effects
 
