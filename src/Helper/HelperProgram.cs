@@ -18,13 +18,8 @@ internal static class HelperProgram
     public static async Task<int> RunAsync(string[] args, CancellationToken ct)
     {
         Action<string> log = new Logger("helper.log").Write;
-        HelperConnection conn;
-        try { conn = await HelperPipe.ConnectAsync("user", 10000, ct).ConfigureAwait(false); }
-        catch (Exception ex)
-        {
-            log("helper: cannot reach the service pipe: " + ex.Message);
-            return 1;
-        }
+        var conn = await HelperPipe.TryConnectAsync("user", log, ct).ConfigureAwait(false);
+        if (conn == null) return 1;
 
         using (conn)
         {

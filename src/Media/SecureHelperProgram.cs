@@ -16,7 +16,7 @@ internal static class SecureHelperProgram
     {
         Action<string> log = new Logger("helper.log").Write;
         var cfg = Config.Load(log);
-        var conn = await MediaHelperProgram.ConnectAsync("secure", log, ct).ConfigureAwait(false);
+        var conn = await HelperPipe.TryConnectAsync("secure", log, ct).ConfigureAwait(false);
         if (conn == null) return 1;
         using (conn)
         {

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using Microsoft.Extensions.Hosting.WindowsServices;
 using RemoteDesk.Agent.Native;
+using RemoteDesk.Agent.Tools;
 
 namespace RemoteDesk.Agent.Service;
 
@@ -39,7 +40,7 @@ internal static class HelperLauncher
                     ? new ProcessStartInfo("mono", $"\"{exe}\" {argument}")
                     : new ProcessStartInfo(exe, argument);
                 psi.UseShellExecute = false;
-                p = Process.Start(psi);
+                p = ProcessLaunch.Start(psi);
             }
             log($"helper: started {argument} (pid {p?.Id.ToString() ?? "none"})");
             return p;

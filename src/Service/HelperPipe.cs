@@ -51,6 +51,22 @@ internal static class HelperPipe
     public static Frame Hello(string role) =>
         new(FrameType.Hello, 0, JsonSerializer.SerializeToUtf8Bytes(new Dictionary<string, string> { ["role"] = role }));
 
+    /// <summary>The helper's pipe to the service, or null when it cannot be had (logged).</summary>
+    public static async Task<HelperConnection?> TryConnectAsync(string role, Action<string> log, CancellationToken ct)
+    {
+        try
+        {
+            var conn = await ConnectAsync(role, 10_000, ct).ConfigureAwait(false);
+            log($"{role}: connected to the service");
+            return conn;
+        }
+        catch (Exception ex)
+        {
+            log($"{role}: no pipe to the service: {ex.Message}");
+            return null;
+        }
+    }
+
     /// <summary>A helper's end: connects, says hello with its role, then sends and receives frames.</summary>
     public static async Task<HelperConnection> ConnectAsync(string role, int timeoutMs, CancellationToken ct)
     {

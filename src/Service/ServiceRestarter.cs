@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text;
+using RemoteDesk.Agent.Tools;
 
 namespace RemoteDesk.Agent.Service;
 
@@ -118,7 +119,7 @@ Set-Phase $end $why
             UseShellExecute = false,
             CreateNoWindow = hidden,
         };
-        using var p = Process.Start(psi) ?? throw new InvalidOperationException("powershell did not start for " + purpose);
+        using var p = ProcessLaunch.Start(psi) ?? throw new InvalidOperationException("powershell did not start for " + purpose);
         return (p.Id, p.StartTime.ToUniversalTime());
     }
 
