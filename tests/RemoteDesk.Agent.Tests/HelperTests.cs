@@ -59,7 +59,7 @@ public class HelperTests
         rig.StartAgent();
         rig.WaitForAgent(l => l.Contains("pipe: user helper attached"));
         rig.Send("Tool", "{\"tool\":\"screenshot\",\"requestId\":\"s1\",\"maxDim\":640,\"notice\":false}", "channel=2");
-        var data = TunnelTests.Json(rig.WaitForBroker(l => l.StartsWith("<- Tool ch=2") && l.Contains("s1"))).GetProperty("data");
+        var data = TunnelTests.Json(rig.WaitForBroker(l => l.StartsWith("<- Tool ch=2") && l.Contains("\"requestId\":\"s1\""))).GetProperty("data");
         var monitor = data.GetProperty("monitors")[0];
         var screen = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
         Assert.Equal((screen.Width, screen.Height), (monitor.GetProperty("w").GetInt32(), monitor.GetProperty("h").GetInt32()));
@@ -68,7 +68,7 @@ public class HelperTests
         Assert.Contains(data.GetProperty("state").GetString(), new[] { "ok", "black" });
 
         rig.Send("Tool", "{\"tool\":\"screenshot\",\"requestId\":\"s2\"}", "channel=2");
-        Assert.Contains("rate_limited", rig.WaitForBroker(l => l.StartsWith("<- Tool ch=2") && l.Contains("s2")));
+        Assert.Contains("rate_limited", rig.WaitForBroker(l => l.StartsWith("<- Tool ch=2") && l.Contains("\"requestId\":\"s2\"")));
 
         // A helper that exits is started again (the relay's no_helper answer meanwhile is ScreenshotTests').
         System.Diagnostics.Process.Start("pkill", "-f -- \"RemoteDesk.Agent.exe --helper$\"")!.WaitForExit();
