@@ -154,9 +154,6 @@ public sealed class TunnelClient
     private readonly Func<Frame, Task> _dispatch;
     private readonly Action<string> _log;
     private volatile ClientWebSocket? _ws;
-    // Set once the server accepts this connection (AUTH_RESULT ok or a PONG); only then is the
-    // reconnect backoff reset, so a refused agent backs off like an unreachable one.
-    private volatile bool _accepted;
 
     /// <summary>
     /// Fired after each successful connect, once the HELLO has been sent, so the
@@ -260,7 +257,6 @@ public sealed class TunnelClient
             // Every OnConnectionChanged(false) is preceded by an OnConnectionChanged(true)
             // for the same connection.
             var announcedUp = false;
-            _accepted = false;
             try
             {
                 _log("connecting...");
@@ -280,6 +276,9 @@ public sealed class TunnelClient
                 announcedUp = true;
                 try { OnConnectionChanged?.Invoke(true); }
                 catch (Exception ex) { _log("OnConnectionChanged(true) callback failed: " + ex.Message); }
+
+                // A connection that got this far counts as established.
+                backoff = TimeSpan.FromSeconds(1);
 
                 await RunSessionAsync(ws, ct).ConfigureAwait(false);
                 _log("tunnel session ended");
@@ -308,8 +307,6 @@ public sealed class TunnelClient
             }
 
             if (ct.IsCancellationRequested) break;
-            // A connection the server accepted counts as established.
-            if (_accepted) backoff = TimeSpan.FromSeconds(1);
             _log($"reconnecting in {backoff.TotalSeconds:0}s");
             try
             {
@@ -531,7 +528,6 @@ public sealed class TunnelClient
                 _log("AUTH: device credential accepted");
             }
 
-            _accepted = true;
             // This runs only on acceptance. A parse error skips it.
             try { OnAuthenticated?.Invoke(); }
             catch (Exception ex) { _log("OnAuthenticated (auth-result) callback failed: " + ex.Message); }
@@ -625,7 +621,6 @@ public sealed class TunnelClient
                     // Every pong counts as a server confirmation of this connection's
                     // credentials.
                     _log("<- PONG");
-                    _accepted = true;
                     try { OnAuthenticated?.Invoke(); }
                     catch (Exception ex) { _log("OnAuthenticated (pong) callback failed: " + ex.Message); }
                     break;

@@ -44,15 +44,16 @@ public class TunnelTests
     }
 
     [Fact]
-    public void A_wrong_token_is_refused_and_the_agent_retries_with_a_growing_backoff()
+    public void A_wrong_token_is_refused_kept_and_the_agent_connects_again()
     {
         using var rig = new AgentRig(token: "tok1", agentToken: "nope");
         rig.StartAgent();
         Assert.Contains("\"ok\":false", rig.WaitForBroker(l => l.StartsWith("-> AuthResult")));
         rig.WaitForAgent(l => l.Contains("AUTH: server REJECTED"));
         rig.WaitForBroker(l => l.StartsWith("-> AuthResult"), after: 1, ms: 10000);
-        rig.WaitForAgent(l => l.Contains("reconnecting in 4s"), ms: 10000);
-        Assert.DoesNotContain("deviceSecret\": \"", File.ReadAllText(Path.Combine(rig.DataDir, "config.json")));
+        var cfg = JsonDocument.Parse(File.ReadAllText(Path.Combine(rig.DataDir, "config.json"))).RootElement;
+        Assert.Equal("nope", cfg.GetProperty("enrollToken").GetString());
+        Assert.False(cfg.TryGetProperty("deviceSecret", out var secret) && secret.ValueKind == JsonValueKind.String);
     }
 
     [Fact]
