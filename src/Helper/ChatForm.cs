@@ -286,7 +286,8 @@ internal sealed class ChatForm : Form
         _placed = true;
         // PrimaryScreen can be null, so the first screen stands in.
         var area = (Screen.PrimaryScreen?.WorkingArea) ?? Screen.AllScreens[0].WorkingArea;
-        var margin = (int)Math.Round(16 * AutoScaleFactor.Width);
+        int margin;
+        using (var g = CreateGraphics()) margin = (int)Math.Round(16 * g.DpiX / 96);
         // Shrinks the window to fit the working area, then places it bottom-right. For a 1920×1040
         // area at the origin, a 16 px margin and a 400×520 window, it lands at (1504, 504).
         var w = Math.Min(Width, area.Width - 2 * margin);

@@ -93,8 +93,9 @@ internal static class SessionNative
         if (!OperatingSystem.IsWindows() || !WTSQuerySessionInformation(IntPtr.Zero, sessionId, WTSSessionInfoEx, out var buf, out _)) return false;
         try
         {
-            // WTSINFOEXW: Level (DWORD), then WTSINFOEX_LEVEL1_W: SessionId, SessionState, SessionFlags.
-            return Marshal.ReadInt32(buf, 12) == WTS_SESSIONSTATE_LOCK;
+            // WTSINFOEXW: Level (DWORD), then the 8-byte aligned WTSINFOEX_LEVEL1_W: SessionId (8),
+            // SessionState (12), SessionFlags (16).
+            return Marshal.ReadInt32(buf, 16) == WTS_SESSIONSTATE_LOCK;
         }
         finally { WTSFreeMemory(buf); }
     }

@@ -50,8 +50,9 @@ public static class ScreenshotLimits
     public const int DefaultMaxDim = 1920, MinMaxDim = 320, MaxMaxDim = 3840;
     public const int DefaultQuality = 70, MinQuality = 30, MaxQuality = 90;
 
-    /// <summary>The largest JPEG of one monitor, so that eight fit in one helper reply.</summary>
-    public const int MaxJpegBytes = 1024 * 1024;
+    /// <summary>The largest JPEG of one monitor, so that eight, base64-encoded (a third larger), fit in one
+    /// helper reply of at most 8 MiB with room left for the JSON around them.</summary>
+    public const int MaxJpegBytes = 768 * 1024 - 4096;
 }
 
 public static class ScreenshotGate

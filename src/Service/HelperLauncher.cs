@@ -10,16 +10,16 @@ internal enum HelperToken { User, Service }
 
 /// <summary>
 /// Starts this exe as a helper. As a Windows service it starts it in a user session with
-/// CreateProcessAsUser; run from a console it starts a plain child process (under Mono, the exe through mono).
+/// CreateProcessAsUser; run from a console it starts a plain child process.
 /// </summary>
 internal static class HelperLauncher
 {
     private static readonly bool AsService = OperatingSystem.IsWindows() && WindowsServiceHelpers.IsWindowsService();
 
     /// <summary>The session the user helper goes to: as a service, the console session while a user is
-    /// logged on to it (null otherwise); run from a console, this process's own (0).</summary>
+    /// logged on to it (null otherwise); run from a console, this process's own (0 off Windows).</summary>
     public static uint? UserSession() =>
-        !AsService ? 0 : SessionNative.ActiveConsoleSession() is { } s && SessionNative.SessionUserName(s) != null ? s : null;
+        !AsService ? (OperatingSystem.IsWindows() ? (uint)Process.GetCurrentProcess().SessionId : 0) : SessionNative.ActiveConsoleSession() is { } s && SessionNative.SessionUserName(s) != null ? s : null;
 
     /// <summary>The new helper's process, or null when it could not be started (logged).</summary>
     public static Process? Start(string argument, HelperToken token, uint? sessionId, Action<string> log)
@@ -36,10 +36,7 @@ internal static class HelperLauncher
             }
             else
             {
-                var psi = Type.GetType("Mono.Runtime") != null
-                    ? new ProcessStartInfo("mono", $"\"{exe}\" {argument}")
-                    : new ProcessStartInfo(exe, argument);
-                psi.UseShellExecute = false;
+                var psi = new ProcessStartInfo(exe, argument) { UseShellExecute = false };
                 p = ProcessLaunch.Start(psi);
             }
             log($"helper: started {argument} (pid {p?.Id.ToString() ?? "none"})");

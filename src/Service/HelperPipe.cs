@@ -1,5 +1,7 @@
 using System.Buffers.Binary;
 using System.IO.Pipes;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text.Json;
 
 namespace RemoteDesk.Agent.Service;
@@ -142,8 +144,11 @@ internal sealed class HelperPipeServer
     {
         while (!ct.IsCancellationRequested)
         {
-            var pipe = new NamedPipeServerStream(HelperPipe.Name, PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            var pipe = OperatingSystem.IsWindows()
+                ? new NamedPipeServerStream(HelperPipe.Name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, HelperAccess())
+                : new NamedPipeServerStream(HelperPipe.Name, PipeDirection.InOut,
+                    NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             try
             {
                 // Mono's wait does not watch the token; disposing the pipe ends it.
@@ -164,6 +169,20 @@ internal sealed class HelperPipeServer
             }
             _ = ServeAsync(pipe, ct);
         }
+    }
+
+    /// <summary>
+    /// SYSTEM full control and Authenticated Users read/write: the user helper runs with the user's
+    /// token, which Windows' default access list lets only read the pipe.
+    /// </summary>
+    private static PipeSecurity HelperAccess()
+    {
+        var security = new PipeSecurity();
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null),
+            PipeAccessRights.FullControl, AccessControlType.Allow));
+        security.AddAccessRule(new PipeAccessRule(new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null),
+            PipeAccessRights.ReadWrite, AccessControlType.Allow));
+        return security;
     }
 
     private async Task ServeAsync(Stream pipe, CancellationToken ct)
