@@ -12,7 +12,7 @@ internal static class ChatNative
     public const uint SWP_NOSIZE = 0x0001, SWP_NOMOVE = 0x0002, SWP_NOACTIVATE = 0x0010;
 
     private const uint FLASHW_TRAY = 0x0002, FLASHW_TIMERNOFG = 0x000C;
-    private const uint DESKTOP_READOBJECTS = 0x0001;
+    internal const uint DESKTOP_READOBJECTS = 0x0001;
 
     [StructLayout(LayoutKind.Sequential)]
     private struct FLASHWINFO

@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using System.Text;
 using RemoteDesk.Agent.Chat;
+using RemoteDesk.Agent.Helper;
 using RemoteDesk.Agent.Native;
 using RemoteDesk.Agent.Screenshot;
 
@@ -111,13 +112,13 @@ internal sealed class HelperHost
         {
             foreach (var json in fx.ToHelper)
                 await WriteToUserAsync(new Frame(FrameType.Chat, 0, Encoding.UTF8.GetBytes(json))).ConfigureAwait(false);
-            foreach (var out_ in fx.ToServer)
+            foreach (var toServer in fx.ToServer)
             {
                 bool sent;
-                try { sent = await _sendToServer(new Frame(FrameType.Chat, 0, Encoding.UTF8.GetBytes(out_.Json)), _ct).ConfigureAwait(false); }
+                try { sent = await _sendToServer(new Frame(FrameType.Chat, 0, Encoding.UTF8.GetBytes(toServer.Json)), _ct).ConfigureAwait(false); }
                 catch (Exception ex) when (ex is not OperationCanceledException) { sent = false; }
-                if (!sent && out_.ReplyCmid is { } cmid) Apply(_chat.OnReplySendFailed(cmid));
-                if (sent && out_.AckSeq > 0) _chat.ConfirmAck(out_.AckSeq, out_.AckState);
+                if (!sent && toServer.ReplyCmid is { } cmid) Apply(_chat.OnReplySendFailed(cmid));
+                if (sent && toServer.AckSeq > 0) _chat.ConfirmAck(toServer.AckSeq, toServer.AckState);
             }
         }
         catch (Exception ex)
@@ -179,7 +180,7 @@ internal sealed class HelperHost
     {
         if (!OperatingSystem.IsWindows()) return new ScreenshotFacts(!string.IsNullOrEmpty(Environment.UserName), false, false);
         uint? session = HelperLauncher.UserSession();
-                nint desk = DesktopNative.OpenInputDesktop(0, false, 0x0001);
+        nint desk = DesktopNative.OpenInputDesktop(0, false, ChatNative.DESKTOP_READOBJECTS);
         string? name = desk == IntPtr.Zero ? null : DesktopNative.GetDesktopName(desk);
         if (desk != IntPtr.Zero) DesktopNative.CloseDesktop(desk);
         return new ScreenshotFacts(session != null, session is { } l && SessionNative.SessionLocked(l),

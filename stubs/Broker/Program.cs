@@ -1,6 +1,6 @@
 // A plain stand-in for the broker, the server the agent's tunnel connects to: a server that
-// commands other machines is not rebuilt. It speaks the agent's wire format (DESIGN.md §2, §10)
-// and is for local runs and tests only.
+// commands other machines is not rebuilt. It speaks the agent's wire format (src/FrameCodec.cs,
+// linked in) and is for local runs and tests only.
 //   dotnet run --project stubs/Broker -- [--token TOKEN] [--out DIR] [--agent-exe FILE] [--port N]
 //
 // /ws/agent          one agent at a time (a newer authenticated connection replaces the older);

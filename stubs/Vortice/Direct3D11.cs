@@ -51,7 +51,6 @@ public class ID3D11Texture2D : ID3D11Resource
 [Flags]
 public enum DeviceCreationFlags
 {
-    None = 0,
     BgraSupport = 0x20,
 }
 
@@ -71,9 +70,6 @@ public struct Texture2DDescription
 
 public enum ResourceUsage
 {
-    Default = 0,
-    Immutable = 1,
-    Dynamic = 2,
     Staging = 3,
 }
 
@@ -86,8 +82,6 @@ public enum BindFlags
 [Flags]
 public enum CpuAccessFlags
 {
-    None = 0,
-    Write = 0x10000,
     Read = 0x20000,
 }
 
@@ -100,8 +94,6 @@ public enum ResourceOptionFlags
 public enum MapMode
 {
     Read = 1,
-    Write = 2,
-    ReadWrite = 3,
 }
 
 [Flags]
@@ -114,5 +106,4 @@ public struct MappedSubresource
 {
     public nint DataPointer;
     public uint RowPitch;
-    public uint DepthPitch;
 }

@@ -95,9 +95,6 @@ public struct AdapterDescription1
 [Flags]
 public enum AdapterFlags
 {
-    None = 0,
-    Remote = 1,
-    Software = 2,
 }
 
 public struct OutputDescription
@@ -112,9 +109,6 @@ public enum ModeRotation
 {
     Unspecified = 0,
     Identity = 1,
-    Rotate90 = 2,
-    Rotate180 = 3,
-    Rotate270 = 4,
 }
 
 public struct OutduplFrameInfo
@@ -132,7 +126,6 @@ public struct OutduplMoveRect
 
 public enum Format
 {
-    Unknown = 0,
     B8G8R8A8_UNorm = 87,
 }
 

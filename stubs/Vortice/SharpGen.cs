@@ -5,7 +5,7 @@ using System;
 namespace SharpGen.Runtime;
 
 /// <summary>An HRESULT. Negative codes are failures.</summary>
-public readonly struct Result : IEquatable<Result>
+public readonly struct Result
 {
     public Result(int code) => Code = code;
 
@@ -13,8 +13,7 @@ public readonly struct Result : IEquatable<Result>
     public bool Success => Code >= 0;
     public bool Failure => Code < 0;
 
-    public bool Equals(Result other) => Code == other.Code;
-    public override bool Equals(object? obj) => obj is Result other && Equals(other);
+    public override bool Equals(object? obj) => obj is Result other && Code == other.Code;
     public override int GetHashCode() => Code;
     public override string ToString() => $"HRESULT: [0x{Code:X8}]";
 
@@ -25,8 +24,6 @@ public readonly struct Result : IEquatable<Result>
 /// <summary>A failed call, carrying its HRESULT.</summary>
 public class SharpGenException : Exception
 {
-    public SharpGenException(Result result) : base(result.ToString()) => ResultCode = result;
-
     public Result ResultCode { get; }
 }
 

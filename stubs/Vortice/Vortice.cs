@@ -16,10 +16,5 @@ public readonly struct RawBool
 {
     private readonly int _value;
 
-    public RawBool(bool value) => _value = value ? 1 : 0;
-
     public static implicit operator bool(RawBool value) => value._value != 0;
-    public static implicit operator RawBool(bool value) => new(value);
-
-    public override string ToString() => ((bool)this).ToString();
 }
