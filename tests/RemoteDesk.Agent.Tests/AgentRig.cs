@@ -60,12 +60,15 @@ internal sealed class AgentRig : IDisposable
 
     public static string AgentExe => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RemoteDesk.Agent.exe");
 
-    /// <summary>Starts `mono RemoteDesk.Agent.exe run` against the broker and waits for its HELLO.</summary>
+    /// <summary>Starts `mono RemoteDesk.Agent.exe run` against the broker and waits until the agent has
+    /// the broker's answer to its HELLO (the broker takes frames to send only after that).</summary>
     public void StartAgent()
     {
-        int hellos = Count(l => l.StartsWith("<- Hello"));
+        int hellos = Count(l => l.StartsWith("<- Hello")), auths;
+        lock (AgentLines) auths = AgentLines.Count(l => l.Contains("AUTH: "));
         _agent = Launch("mono", $"\"{AgentExe}\" run", AgentLines);
         WaitForBroker(l => l.StartsWith("<- Hello"), after: hellos);
+        WaitForAgent(l => l.Contains("AUTH: "), after: auths);
     }
 
     public void StopAgent()
