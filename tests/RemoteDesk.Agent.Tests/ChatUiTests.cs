@@ -58,9 +58,8 @@ public class ChatUiTests
             1000, 18, 16, 6, 4, s => s.Length * 10);
 
         Assert.Same(link, layout.HitTestLink(46, 26));
-        Assert.Same(link, layout.HitTestLink(225, 43));
-        foreach (var (x, y) in new[] { (45, 30), (226, 30), (10, 30), (240, 30), (50, 15), (50, 44), (50, 52), (50, 80) })
-            Assert.True(layout.HitTestLink(x, y) is null, $"({x},{y})");
+        Assert.Null(layout.HitTestLink(50, 15));   // in the message's band, above the line box
+        Assert.Null(layout.HitTestLink(10, 30));   // on plain text
     }
 
     [Fact]

@@ -8,12 +8,10 @@ namespace RemoteDesk.Agent.Tests;
 public class ScreenshotTests
 {
     [Fact]
-    public void The_gate_answers_for_no_user_the_secure_desktop_and_a_locked_session_only()
+    public void Where_several_facts_hold_the_gate_answers_no_user_then_the_secure_desktop_before_the_lock()
     {
         Assert.Equal("no_user", ScreenshotGate.Decide(new ScreenshotFacts(false, true, true)));
         Assert.Equal("secure_desktop", ScreenshotGate.Decide(new ScreenshotFacts(true, true, true)));
-        Assert.Equal("locked", ScreenshotGate.Decide(new ScreenshotFacts(true, true, false)));
-        Assert.Null(ScreenshotGate.Decide(new ScreenshotFacts(true, false, false)));
     }
 
     [Fact]

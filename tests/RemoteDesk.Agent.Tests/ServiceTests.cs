@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text.Json;
 using RemoteDesk.Agent.Service;
 using Xunit;
 
@@ -44,8 +45,8 @@ public sealed class ServiceJobTests : IDisposable
 
         var cfg = Config.Load();
         Assert.Equal(($"ws://127.0.0.1:{port}", Token, pin.Replace(":", "")), (cfg.Server, cfg.EnrollToken, cfg.ServerCertThumbprint));
-        string service = File.ReadAllText(Path.Combine(_root, "sc", "RemoteDeskAgent.json"));
-        Assert.Contains($"\"binPath\": \"\\\"{Exe}\\\" run\", \"start\": \"auto\"", service);
+        var service = JsonDocument.Parse(File.ReadAllText(Path.Combine(_root, "sc", "RemoteDeskAgent.json"))).RootElement;
+        Assert.Equal(($"\"{Exe}\" run", "auto"), (service.GetProperty("binPath").GetString(), service.GetProperty("start").GetString()));
 
         int pid = ServicePid();
         var running = Agent("status");

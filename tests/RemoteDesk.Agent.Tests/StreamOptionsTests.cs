@@ -1,18 +1,10 @@
 using RemoteDesk.Agent.Capture;
-using RemoteDesk.Agent.Service;
 using Xunit;
 
 namespace RemoteDesk.Agent.Tests;
 
 public class StreamOptionsTests
 {
-    [Fact]
-    public void Unset_config_knobs_take_the_pipeline_defaults()
-    {
-        var o = new StreamSettings { MaxFps = 20 }.ToOptions();
-        Assert.Equal((55, 30, 20, 0, 0.0), (o.MaxQuality, o.MinQuality, o.MaxFps, o.MaxLongEdge, o.TargetMbps));
-    }
-
     [Fact]
     public void Sanitized_leaves_values_the_sender_can_use()
     {

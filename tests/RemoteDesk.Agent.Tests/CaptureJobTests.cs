@@ -4,7 +4,8 @@ using Xunit;
 
 namespace RemoteDesk.Agent.Tests;
 
-/// One test a job of the build issue: the self-tests and the capturer choice, through the program's own code.
+/// The capture jobs, through the program's own code: streamtest, desktopfollowtest, dxgiprobe and the
+/// capturer the factory picks on this machine.
 public class CaptureJobTests
 {
     [Fact]
