@@ -19,7 +19,8 @@ internal static class HelperLauncher
     /// <summary>The session the user helper goes to: as a service, the console session while a user is
     /// logged on to it (null otherwise); run from a console, this process's own (0 off Windows).</summary>
     public static uint? UserSession() =>
-        !AsService ? (OperatingSystem.IsWindows() ? (uint)Process.GetCurrentProcess().SessionId : 0) : SessionNative.ActiveConsoleSession() is { } s && SessionNative.SessionUserName(s) != null ? s : null;
+        !AsService ? (OperatingSystem.IsWindows() ? (uint)Process.GetCurrentProcess().SessionId : 0)
+        : SessionNative.ActiveConsoleSession() is { } s && SessionNative.SessionUserName(s) != null ? s : null;
 
     /// <summary>The new helper's process, or null when it could not be started (logged).</summary>
     public static Process? Start(string argument, HelperToken token, uint? sessionId, Action<string> log)

@@ -144,11 +144,9 @@ internal sealed class HelperPipeServer
     {
         while (!ct.IsCancellationRequested)
         {
-            var pipe = OperatingSystem.IsWindows()
-                ? new NamedPipeServerStream(HelperPipe.Name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
-                    PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, HelperAccess())
-                : new NamedPipeServerStream(HelperPipe.Name, PipeDirection.InOut,
-                    NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+            // A null access list (off Windows) is the default one.
+            var pipe = new NamedPipeServerStream(HelperPipe.Name, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances,
+                PipeTransmissionMode.Byte, PipeOptions.Asynchronous, 0, 0, OperatingSystem.IsWindows() ? HelperAccess() : null);
             try
             {
                 // Mono's wait does not watch the token; disposing the pipe ends it.
