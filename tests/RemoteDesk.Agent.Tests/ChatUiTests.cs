@@ -96,6 +96,12 @@ public class ChatUiTests
         Assert.True(hits.Min(p => p.X) > 30 && hits.Min(p => p.Y) > transcript.ClientSize.Height / 2, string.Join(" ", hits.Take(5)));
         onClick.Invoke(transcript, [new MouseEventArgs(MouseButtons.Right, 1, hits[0].X, hits[0].Y, 0)]);
         Assert.Equal(hits.Count, clicked.Count);
+
+        // A shorter window keeps the view at the bottom.
+        form.ClientSize = new Size(360, 160);
+        Application.DoEvents();
+        var bar = transcript.Controls.OfType<VScrollBar>().Single();
+        Assert.Equal(bar.Maximum - bar.LargeChange + 1, bar.Value);
     }
 
     [Fact]
