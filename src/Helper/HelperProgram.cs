@@ -24,7 +24,7 @@ internal static class HelperProgram
         using (conn)
         {
             var inbox = new ConcurrentQueue<byte[]>();
-            var ready = new TaskCompletionSource<(ChatForm, TrayIcon)>();
+            var ready = new TaskCompletionSource<(ChatForm, TrayIcon)>(TaskCreationOptions.RunContinuationsAsynchronously);
             var ui = new Thread(() => RunUi(conn, inbox, ready, log, ct)) { Name = "rd-helper-ui", IsBackground = true };
             ui.SetApartmentState(ApartmentState.STA);
             ui.Start();
