@@ -11,14 +11,17 @@ namespace RemoteDesk.Agent
 {
     internal static class AgentPolyfills
     {
-        [ThreadStatic] private static int _lastPInvokeError;
+        private static readonly int CurrentProcessId = Process.GetCurrentProcess().Id;
+
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern void SetLastError(int error);
 
         extension(Environment)
         {
             /// <summary>The agent's own exe (the entry assembly), also when Mono hosts it.</summary>
             public static string? ProcessPath => Assembly.GetEntryAssembly()?.Location;
 
-            public static int ProcessId => Process.GetCurrentProcess().Id;
+            public static int ProcessId => CurrentProcessId;
 
             public static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
         }
@@ -30,10 +33,13 @@ namespace RemoteDesk.Agent
 
         extension(Marshal)
         {
-            public static void SetLastPInvokeError(int error) => _lastPInvokeError = error;
+            /// <summary>Stores the error as the last P/Invoke's: a SetLastError P/Invoke of SetLastError (Windows only).</summary>
+            public static void SetLastPInvokeError(int error)
+            {
+                if (OperatingSystem.IsWindows()) SetLastError(error);
+            }
 
-            /// <summary>The last Win32 error of a SetLastError P/Invoke, or the value set above when none ran since.</summary>
-            public static int GetLastPInvokeError() => Marshal.GetLastWin32Error() is var e && e != 0 ? e : _lastPInvokeError;
+            public static int GetLastPInvokeError() => Marshal.GetLastWin32Error();
         }
 
         extension(Array)
