@@ -28,8 +28,8 @@ internal sealed class ShellChannels : IDisposable
         try
         {
             using var doc = JsonDocument.Parse(frame.Payload);
-            op = Str(doc.RootElement, "op");
-            data = Str(doc.RootElement, "data");
+            op = ToolRunner.Str(doc.RootElement, "op");
+            data = ToolRunner.Str(doc.RootElement, "data");
         }
         catch (JsonException)
         {
@@ -121,10 +121,6 @@ internal sealed class ShellChannels : IDisposable
         try { p.Kill(entireProcessTree: true); }
         catch (Exception ex) { _log($"shell: kill failed: {ex.GetBaseException().Message}"); }
     }
-
-    static string? Str(JsonElement e, string name) =>
-        e.ValueKind == JsonValueKind.Object && e.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
-            ? v.GetString() : null;
 
     public void Dispose()
     {
