@@ -12,7 +12,6 @@ internal static class ChatNative
     public const uint SWP_NOSIZE = 0x0001, SWP_NOMOVE = 0x0002, SWP_NOACTIVATE = 0x0010;
 
     private const uint FLASHW_TRAY = 0x0002, FLASHW_TIMERNOFG = 0x000C;
-    internal const uint DESKTOP_READOBJECTS = 0x0001;
 
     [StructLayout(LayoutKind.Sequential)]
     private struct FLASHWINFO
@@ -48,12 +47,6 @@ internal static class ChatNative
 
     /// <summary>True while the input desktop is "Default". The secure desktop (Winlogon, UAC) cannot
     /// be opened from the user's session, so a refused open counts as not Default.</summary>
-    public static bool InputDesktopIsDefault()
-    {
-        if (!OperatingSystem.IsWindows()) return true;
-        var desktop = DesktopNative.OpenInputDesktop(0, false, DESKTOP_READOBJECTS);
-        if (desktop == IntPtr.Zero) return false;
-        try { return string.Equals(DesktopNative.GetDesktopName(desktop), "Default", StringComparison.OrdinalIgnoreCase); }
-        finally { DesktopNative.CloseDesktop(desktop); }
-    }
+    public static bool InputDesktopIsDefault() =>
+        !OperatingSystem.IsWindows() || string.Equals(DesktopNative.InputDesktopName(), "Default", StringComparison.OrdinalIgnoreCase);
 }

@@ -8,6 +8,7 @@ namespace RemoteDesk.Agent.Native;
 internal static class DesktopNative
 {
     private const int UOI_NAME = 2;
+    private const uint DESKTOP_READOBJECTS = 0x0001;
 
     [DllImport("kernel32.dll", EntryPoint = "GetCurrentThreadId")]
     private static extern uint Win32GetCurrentThreadId();
@@ -57,6 +58,15 @@ internal static class DesktopNative
         if (needed <= 0) return null;
         var sb = new StringBuilder(needed / 2 + 1);
         return GetUserObjectInformation(hDesktop, UOI_NAME, sb, sb.Capacity * 2, out _) ? sb.ToString() : null;
+    }
+
+    /// <summary>The input desktop's name ("Default", "Winlogon"), or null when it cannot be opened.</summary>
+    public static string? InputDesktopName()
+    {
+        var desktop = OpenInputDesktop(0, false, DESKTOP_READOBJECTS);
+        if (desktop == IntPtr.Zero) return null;
+        try { return GetDesktopName(desktop); }
+        finally { CloseDesktop(desktop); }
     }
 
     public static WindowCount CountDesktopWindows(nint hDesktop)

@@ -26,7 +26,7 @@ internal static class AgentHost
         // Before connecting, so the first HELLO already carries the outcome of an update.
         UpdateManager.Reconcile(log);
 
-        var builder = Host.CreateDefaultBuilder(Array.Empty<string>()).UseWindowsService(o => o.ServiceName = "RemoteDeskAgent");
+        var builder = Host.CreateDefaultBuilder(Array.Empty<string>()).UseWindowsService(o => o.ServiceName = ServiceInstaller.ServiceName);
         builder.ConfigureServices(services =>
         {
             var notifier = new SessionChangeNotifier();

@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Text;
 using RemoteDesk.Agent.Chat;
-using RemoteDesk.Agent.Helper;
 using RemoteDesk.Agent.Native;
 using RemoteDesk.Agent.Screenshot;
 
@@ -147,7 +146,7 @@ internal sealed class HelperHost
                 uint? session = HelperLauncher.UserSession();
                 if (helper != null && (helper.HasExited || session != helperSession))
                 {
-                    if (!helper.HasExited) { _log($"helper: console session changed ({helperSession} -> {session}); moving the user helper"); Kill(helper); }
+                    if (!helper.HasExited) { _log($"helper: console session changed ({helperSession} -> {session}); moving the user helper"); HelperLauncher.Kill(helper); }
                     helper = null;
                 }
                 if (helper == null && session is { } s)
@@ -161,13 +160,8 @@ internal sealed class HelperHost
         catch (OperationCanceledException) { }
         finally
         {
-            if (helper != null) Kill(helper);
+            HelperLauncher.Kill(helper);
         }
-    }
-
-    private static void Kill(Process p)
-    {
-        try { if (!p.HasExited) p.Kill(); } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { }
     }
 
     // ---------------------------------------------------------------- session facts
@@ -180,9 +174,7 @@ internal sealed class HelperHost
     {
         if (!OperatingSystem.IsWindows()) return new ScreenshotFacts(!string.IsNullOrEmpty(Environment.UserName), false, false);
         uint? session = HelperLauncher.UserSession();
-        nint desk = DesktopNative.OpenInputDesktop(0, false, ChatNative.DESKTOP_READOBJECTS);
-        string? name = desk == IntPtr.Zero ? null : DesktopNative.GetDesktopName(desk);
-        if (desk != IntPtr.Zero) DesktopNative.CloseDesktop(desk);
+        string? name = DesktopNative.InputDesktopName();
         return new ScreenshotFacts(session != null, session is { } l && SessionNative.SessionLocked(l),
             string.Equals(name, "Winlogon", StringComparison.OrdinalIgnoreCase));
     }

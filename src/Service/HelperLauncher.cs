@@ -22,6 +22,12 @@ internal static class HelperLauncher
         !AsService ? (OperatingSystem.IsWindows() ? (uint)Process.GetCurrentProcess().SessionId : 0)
         : SessionNative.ActiveConsoleSession() is { } s && SessionNative.SessionUserName(s) != null ? s : null;
 
+    /// <summary>Ends a helper process; one already gone (or none) is left as it is.</summary>
+    public static void Kill(Process? p)
+    {
+        try { if (p is { HasExited: false }) p.Kill(); } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { }
+    }
+
     /// <summary>The new helper's process, or null when it could not be started (logged).</summary>
     public static Process? Start(string argument, HelperToken token, uint? sessionId, Action<string> log)
     {

@@ -135,11 +135,7 @@ internal sealed class ScreenSessions
     private static void Stop(ref Process? process, ref HelperConnection? conn, List<HelperConnection> targets)
     {
         if (conn != null) targets.Add(conn);
-        else
-        {
-            try { process?.Kill(); }
-            catch (Exception ex) when (ex is InvalidOperationException or System.ComponentModel.Win32Exception) { }
-        }
+        else HelperLauncher.Kill(process);
         process = null;
         conn = null;
     }

@@ -10,7 +10,7 @@ namespace RemoteDesk.Agent.Service;
 /// </summary>
 internal static class ServiceInstaller
 {
-    private const string ServiceName = "RemoteDeskAgent";
+    internal const string ServiceName = "RemoteDeskAgent";
 
     /// <summary>A refused enrollment file stops the install before anything is written or created.</summary>
     public static int Install(string[] args, Action<string> log)
