@@ -22,8 +22,7 @@ internal static class SelfTest
 
         try
         {
-            using var capturer = CapturerFactory.Create(log, out var which);
-            log("capturer: " + which);
+            using var capturer = CapturerFactory.Create(log, out _);
             var monitors = capturer.EnumerateMonitors();
             Check(monitors.Count > 0, $"{monitors.Count} monitor(s) enumerated");
             foreach (var m in monitors)
