@@ -189,6 +189,8 @@ public sealed class ChatRelayCore
             var drop = _msgs.Keys.First();
             _msgs.Remove(drop); _unseen.Remove(drop); _desired.Remove(drop); _reported.Remove(drop);
         }
+        // A late line below a full transcript was the one dropped: it is neither owed nor shown.
+        if (!_msgs.ContainsKey(seq)) return;
 
         if (isOp)
         {

@@ -174,12 +174,13 @@ public sealed class ChatSessionModel
         var at = _lines.FindLastIndex(l => l.Seq < seq) + 1;
         _lines.Insert(at, line);
         // Trimming removes the lowest Seqs. When the transcript is full, a late line with the
-        // lowest Seq is removed right after insertion.
+        // lowest Seq is removed right after insertion and changes nothing.
         while (_lines.Count > ChatText.MaxTranscript)
         {
             _unread.Remove(_lines[0].Seq);
             _lines.RemoveAt(0);
         }
+        if (!_lines.Contains(line)) return ChatChange.None;
         // A delivered message clears any reject notice.
         Notice = "";
         var c = ChatChange.Transcript;

@@ -53,6 +53,20 @@ public class HelperTests
     }
 
     [Fact]
+    public void A_late_line_below_a_full_transcript_is_dropped_and_the_rest_of_the_sync_applies()
+    {
+        var core = new ChatRelayCore(() => DateTime.UtcNow, () => "user", _ => { });
+        core.OnServerFrame(Encoding.UTF8.GetBytes("{\"op\":\"open\",\"conv\":\"c1\"}"));
+        for (int seq = 2; seq <= 51; seq++)
+            core.OnServerFrame(Encoding.UTF8.GetBytes($"{{\"op\":\"msg\",\"conv\":\"c1\",\"seq\":{seq},\"text\":\"m\"}}"));
+        var fx = core.OnServerFrame(Encoding.UTF8.GetBytes("{\"op\":\"sync\",\"conv\":{\"id\":\"c1\",\"status\":\"open\"},\"messages\":"
+            + "[{\"seq\":1,\"text\":\"late\",\"new\":true},{\"seq\":52,\"text\":\"next\",\"new\":true}]}"));
+        Assert.Equal((50, 52L, 1), (core.MessageCount, core.LastSeq, core.UnseenCount));
+        Assert.Contains(fx.ToHelper, j => j.Contains("\"next\""));
+        Assert.DoesNotContain(fx.ToHelper, j => j.Contains("\"late\""));
+    }
+
+    [Fact]
     public void A_screenshot_comes_back_from_the_helper_the_interval_refuses_the_next_and_a_killed_helper_returns()
     {
         using var rig = new AgentRig();
