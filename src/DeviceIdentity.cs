@@ -13,8 +13,8 @@ public static class DeviceIdentity
     {
         var dataPath = Path.Combine(Config.Dir, "device.id");
         var legacyPath = Path.Combine(AppContext.BaseDirectory, "device.id");
-        // The data path is tried first. If it has no file but is writable, a new id is created
-        // there and the legacy file is never read.
+        // The data path is tried first. If it has no file, a usable legacy id is kept; otherwise a
+        // new id is created there.
         foreach (var path in new[] { dataPath, legacyPath })
         {
             try
@@ -29,6 +29,8 @@ public static class DeviceIdentity
                     // The corrupt file is overwritten by the new id written below.
                     log("ignoring corrupt device.id at " + path);
                 }
+                else if (path == dataPath && File.Exists(legacyPath) && Guid.TryParse(File.ReadAllText(legacyPath).Trim(), out _))
+                    continue;
                 var dir = Path.GetDirectoryName(path);
                 if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
                 var id = Guid.NewGuid().ToString();

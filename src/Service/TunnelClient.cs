@@ -262,12 +262,20 @@ public sealed class TunnelClient
                 _log("connecting...");
                 await ws.ConnectAsync(new Uri(_url), ct).ConfigureAwait(false);
                 // _ws is published only after ConnectAsync succeeds, so senders never see a socket
-                // that is still connecting.
-                _ws = ws;
-                _log("connected — sending HELLO");
-                // If HELLO throws, control goes to the generic catch with announcedUp still false,
-                // so no false status is reported.
-                await SendHelloAsync(ws, ct).ConfigureAwait(false);
+                // that is still connecting, and under the send lock, so their frames wait for HELLO.
+                await _sendLock.WaitAsync(ct).ConfigureAwait(false);
+                try
+                {
+                    _ws = ws;
+                    _log("connected — sending HELLO");
+                    // If HELLO throws, control goes to the generic catch with announcedUp still
+                    // false, so no false status is reported.
+                    await SendHelloAsync(ws, ct).ConfigureAwait(false);
+                }
+                finally
+                {
+                    _sendLock.Release();
+                }
 
                 try { OnConnected?.Invoke(); }
                 catch (Exception ex) { _log("OnConnected callback failed: " + ex.Message); }

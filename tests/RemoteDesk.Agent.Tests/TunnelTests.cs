@@ -74,6 +74,35 @@ public class TunnelTests
         Assert.Equal("hello", File.ReadAllText(Path.Combine(rig.OutDir, "file-8.bin")));
     }
 
+    [Fact]
+    public async Task Frames_sent_while_the_tunnel_connects_reach_the_broker_after_the_HELLO()
+    {
+        using var rig = new AgentRig();
+        using var stop = new CancellationTokenSource();
+        var client = new TunnelClient($"ws://127.0.0.1:{rig.Port}/ws/agent", new Config { EnrollToken = "tok1" }, "device-1", _ => Task.CompletedTask, _ => { });
+        var sender = Task.Run(async () =>
+        {
+            while (!stop.IsCancellationRequested)
+                try { await client.TrySendFrameAsync(new Frame(FrameType.Inventory, 5, new byte[] { (byte)'{', (byte)'}' }), stop.Token); }
+                catch (Exception) { }
+        });
+        var run = client.RunAsync(stop.Token);
+        rig.WaitForBroker(l => l.StartsWith("-> AuthResult"));
+        stop.Cancel();
+        await Task.WhenAll(sender, run);
+        lock (rig.BrokerLines) Assert.StartsWith("<- Hello", rig.BrokerLines.First(l => l.StartsWith("<- ")));
+    }
+
+    [Fact]
+    public void An_upgraded_install_keeps_the_device_id_beside_the_exe()
+    {
+        string data = AgentRig.TempDir("rd-id-"), legacy = Path.Combine(AppContext.BaseDirectory, "device.id"), id = Guid.NewGuid().ToString();
+        File.WriteAllText(legacy, id + "\n");
+        Environment.SetEnvironmentVariable("REMOTEDESK_AGENT_DATA", data);
+        try { Assert.Equal(id, DeviceIdentity.LoadOrCreate(_ => { })); }
+        finally { File.Delete(legacy); Environment.SetEnvironmentVariable("REMOTEDESK_AGENT_DATA", null); }
+    }
+
     private static string TunnelClientInstance(JsonElement hello) => hello.GetProperty("instanceId").GetString()!;
 
     internal static string Sha(string s) =>
