@@ -875,7 +875,7 @@ static class UpdateManager
     }
 
     /// <summary>Deletes backup/staging leftovers beside the exe. Keeps the journal's staged file while its
-    /// transaction may still be live, and the journal's backup (or, without one, the newest backup). An
+    /// transaction may still be live, and the journal's backup (or, without one on disk, the newest backup). An
     /// UNREADABLE journal skips the prune entirely.</summary>
     static void PruneStale(string dir, string exePath, Journal? keep, JournalState state, Action<string> log)
     {
@@ -891,8 +891,9 @@ static class UpdateManager
             string? keepStaged = keep is not null && (IsInFlight(keep.Phase) || SwapperCouldAct(ProbeSwapper(keep), keep))
                 ? keep.StagedPath : null;
             string? keepBackup = keep?.BackupPath;
-            // Without a journal backup, the newest ".bak-" file by last-write time survives.
-            if (string.IsNullOrEmpty(keepBackup))
+            // Without a journal backup on disk (a failure before the swap never made one), the
+            // newest ".bak-" file by last-write time survives.
+            if (string.IsNullOrEmpty(keepBackup) || !File.Exists(keepBackup))
                 keepBackup = NewestFile(SafeEnumerate(dir, exeName + ".bak-*"));
             foreach (var staged in SafeEnumerate(dir, exeName + ".staged.*"))
                 if (keepStaged is null || !PathEquals(staged, keepStaged)) TryDelete(staged);

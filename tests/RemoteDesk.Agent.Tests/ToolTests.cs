@@ -137,6 +137,9 @@ public class UpdateJobTests
     {
         string download = Path.Combine(AgentRig.TempDir("rd-update-"), "agent.exe");
         File.WriteAllText(download, "not the agent");
+        // The backup an earlier update left: a failure before the swap makes none, so this one stays.
+        string lastGood = AgentRig.AgentExe + ".bak-earlier";
+        File.WriteAllText(lastGood, "last known good");
         using var rig = new AgentRig(agentExe: download);
         rig.StartAgent();
         rig.Send("Tool", JsonSerializer.Serialize(new { tool = "update", updateId = "u-wrong", expectedHash = new string('0', 64) }), "channel=4");
@@ -150,6 +153,8 @@ public class UpdateJobTests
         var last = TunnelTests.Json(rig.WaitForBroker(l => l.StartsWith("<- Hello"), after: 1)).GetProperty("lastUpdateResult");
         Assert.Equal("u-wrong", last.GetProperty("UpdateId").GetString());
         Assert.Equal("failed", last.GetProperty("Outcome").GetString());
+        Assert.True(File.Exists(lastGood));
+        File.Delete(lastGood);
     }
 }
 
