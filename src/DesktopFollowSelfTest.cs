@@ -74,11 +74,12 @@ public static class DesktopFollowSelfTest
         log("InputDesktopTracker: input-desktop query + state machine");
         var qlog = new Action<string>(m => log("    " + m));
         var tracker = new InputDesktopTracker(qlog, false);
+        var queried = false;
         try
         {
             // Bind + query on a dispatcher thread (mirrors the real
             // agent loops: wrappers queried by their owning thread).
-            DesktopBoundLoop.RunAsync(
+            queried = DesktopBoundLoop.RunAsync(
                 threadName: "rd-desktopfollowtest-2",
                 onThreadStart: () => { },
                 asyncBody: () =>
@@ -98,8 +99,10 @@ public static class DesktopFollowSelfTest
                         log("    (non-Default or denied — informational; the follower logs + retries at runtime)");
                     return Task.CompletedTask;
                 }).Wait(TimeSpan.FromSeconds(10));
+            Check(queried, "input-desktop query completed within 10s");
         }
-        finally { tracker.Dispose(); }
+        // A body still running keeps the tracker it uses.
+        finally { if (queried) tracker.Dispose(); }
 
         log(failures == 0 ? "DESKTOPFOLLOWTEST: PASS" : $"DESKTOPFOLLOWTEST: FAIL ({failures} check(s) failed)");
         return failures == 0 ? 0 : 1;

@@ -123,7 +123,7 @@ public static class ChatText
             if (links.Count >= MaxLinksPerMessage) break; // first five; a sixth is ignored, text stays
             if (l.ValueKind != JsonValueKind.Object
                 || !TryGetLong(l, "s", out var s) || !TryGetLong(l, "e", out var e)
-                || s < 0 || e > int.MaxValue) continue;   // cwin.cpp:1225-1234 span range guard BEFORE any cast
+                || s is < 0 or > int.MaxValue || e is < 0 or > int.MaxValue) continue;   // cwin.cpp:1225-1234 span range guard BEFORE any cast
             var start = (int)s;
             var end = (int)e;
             if (!l.TryGetProperty("url", out var urlEl) || urlEl.ValueKind != JsonValueKind.String

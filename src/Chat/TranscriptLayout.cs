@@ -171,7 +171,7 @@ public sealed class TranscriptLayout
                         n++;
                     }
 
-                    if (pos + n < token.Length && char.IsHighSurrogate(token[pos + n - 1]) && n > 2)
+                    if (pos + n < token.Length && char.IsHighSurrogate(token[pos + n - 1]) && n > 1)
                     {
                         n--; // mustn't split a surrogate pair
                     }

@@ -281,6 +281,7 @@ public sealed class FileService : IDisposable
             _log($"FILE upload FAILED (transfer {hdr.TransferId}): {ex.Message} — temp deleted, destination untouched");
             await SendErrAsync(hdr.TransferId, ex.Message, send, ct);
         }
+        finally { up.Hash.Dispose(); }
     }
 
     /// <summary>Peer-initiated cancel: treat an incoming op-7 like a local abort so the temp

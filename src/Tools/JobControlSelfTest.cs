@@ -221,8 +221,8 @@ namespace RemoteDesk.Agent.Tools
                 unk[0].GetProperty("reason").GetString() == "unknown-job" &&
                 unk[0].GetProperty("exitCode").GetInt32() == -1);
             // instanceId: 32-hex on EVERY exit, identical across exits, equal to HELLO's value.
-            string? inst1 = okExits[okExits.Count - 1].TryGetProperty("instanceId", out var i1) ? i1.GetString() : null;
-            string? inst2 = unk[0].TryGetProperty("instanceId", out var i2) ? i2.GetString() : null;
+            string? inst1 = okExits.Count > 0 && okExits[okExits.Count - 1].TryGetProperty("instanceId", out var i1) ? i1.GetString() : null;
+            string? inst2 = unk.Count > 0 && unk[0].TryGetProperty("instanceId", out var i2) ? i2.GetString() : null;
             Check("exit instanceId: 32-hex, identical across exits of the same process and equal to HELLO's",
                 inst1 != null && inst1!.Length == 32 && inst1!.All(Uri.IsHexDigit) && inst1 == inst2 &&
                 inst1 == TunnelClient.InstanceId);
