@@ -33,24 +33,24 @@ public enum FrameType : byte
 /// </summary>
 public static class FrameCodec
 {
-    private const int FrameHeader = 5;
+    private const int FrameHeaderSize = 5;
     private const int ScreenHeaderSize = 11;
     private const int FileHeaderSize = 9;
 
     public static ArraySegment<byte> Encode(Frame frame)
     {
-        var buf = new byte[FrameHeader + frame.Payload.Length];
+        var buf = new byte[FrameHeaderSize + frame.Payload.Length];
         buf[0] = (byte)frame.Type;
         BinaryPrimitives.WriteUInt32BigEndian(buf.AsSpan(1), frame.ChannelId);
-        frame.Payload.Span.CopyTo(buf.AsSpan(FrameHeader));
+        frame.Payload.Span.CopyTo(buf.AsSpan(FrameHeaderSize));
         return new ArraySegment<byte>(buf);
     }
 
     public static Frame Decode(byte[] data)
     {
-        if (data.Length < FrameHeader) throw new FormatException($"frame too short ({data.Length} bytes)");
+        if (data.Length < FrameHeaderSize) throw new FormatException($"frame too short ({data.Length} bytes)");
         return new Frame((FrameType)data[0], BinaryPrimitives.ReadUInt32BigEndian(data.AsSpan(1)),
-            data.AsMemory(FrameHeader));
+            data.AsMemory(FrameHeaderSize));
     }
 
     public static byte[] EncodeScreen(byte frameKind, byte monitorId, byte codec, ushort x, ushort y, ushort w, ushort h, byte[] image)

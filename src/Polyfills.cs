@@ -67,7 +67,7 @@ namespace RemoteDesk.Agent
 
         extension(nint value)
         {
-            public long ToInt64() => (long)value;
+            public long ToInt64() => value;
         }
 
         extension(IncrementalHash hash)

@@ -81,7 +81,7 @@ internal static class Dpapi
         }
         catch
         {
-            return plaintext!; // wrap unavailable → stored plaintext.
+            return plaintext; // wrap unavailable → stored plaintext.
         }                      // Unprotect() below stays strict.
         finally
         {

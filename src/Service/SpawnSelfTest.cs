@@ -1,5 +1,3 @@
-using System.Runtime.InteropServices;
-
 namespace RemoteDesk.Agent.Service;
 
 /// <summary>
@@ -40,7 +38,7 @@ internal static class SpawnSelfTest
             // wide margin. The marker's existence is the only pass signal.
             var deadline = DateTime.UtcNow.AddSeconds(30);
             while (!File.Exists(marker) && DateTime.UtcNow < deadline)
-                System.Threading.Thread.Sleep(200);
+                Thread.Sleep(200);
 
             var exists = File.Exists(marker);
             log($"{(exists ? "PASS" : "FAIL")}  detached powershell (pid {pid}, started {startedUtc:o}) ran its script");

@@ -102,7 +102,7 @@ static class UpdateManager
     /// </summary>
     enum SwapperState { Unrecorded, Dead, AliveUnverified, ConfirmedLive }
 
-    /// <summary>One-shot memory of a terminal outcome, surfaced in request 1's hello.</summary>
+    /// <summary>One-shot memory of a terminal outcome, surfaced in the next HELLOs.</summary>
     sealed record Report(string UpdateId, string Outcome, string FromHash, string ToHash, string Stage);
     /// <summary>
     /// Written and read on different call paths; volatile keeps each read current.
@@ -112,10 +112,10 @@ static class UpdateManager
     /// <summary>The id of the update this agent is CURRENTLY running (set by <see cref="HandleUpdateAsync"/>
     /// right after it takes the gate, cleared when it releases).</summary>
     static volatile string? _inFlightId;
-    /// <summary>How many request-1 hellos the current report has been attached to. Resets with the report
+    /// <summary>How many HELLOs the current report has been attached to. Resets with the report
     /// (every <see cref="SetReport"/>), so a new outcome always gets the full attempt budget.</summary>
     static int _reportSends;
-    /// <summary>Request-1 hellos a report is attached to before it is dropped and finalized.</summary>
+    /// <summary>HELLOs a report is attached to before it is dropped and finalized.</summary>
     const int MaxReportSends = 3;
 
     /// <summary>Set by <see cref="Reconcile"/> when the journal shows the running binary IS the target but the
@@ -791,7 +791,7 @@ static class UpdateManager
         // local.
         return DateTime.TryParse(s, System.Globalization.CultureInfo.InvariantCulture,
             System.Globalization.DateTimeStyles.RoundtripKind, out var dt)
-            ? dt.ToUniversalTime() : (DateTime?)null;
+            ? dt.ToUniversalTime() : null;
     }
 
     /// <summary>Hash of the running agent binary: the tunnel's memo when present, otherwise hashed here.</summary>
@@ -799,7 +799,7 @@ static class UpdateManager
     {
         var memo = TunnelClient.AgentExeHash;
         // The memo wins even if the file on disk has changed since it was taken.
-        return string.IsNullOrEmpty(memo) ? HashProcessFile() : memo!;
+        return string.IsNullOrEmpty(memo) ? HashProcessFile() : memo;
     }
 
     /// <summary>Hashes this process's RUNNING binary file (the truth the journal's target is compared against).
@@ -822,10 +822,10 @@ static class UpdateManager
         try
         {
             if (!File.Exists(JournalPath)) return (null, JournalState.Absent);
-            string text = File.ReadAllText(JournalPath);
+            string json = File.ReadAllText(JournalPath);
             // A blank file counts as Absent, the same as a missing one.
-            if (string.IsNullOrWhiteSpace(text)) return (null, JournalState.Absent);
-            var j = JsonSerializer.Deserialize<Journal>(text, JournalJsonOpts);
+            if (string.IsNullOrWhiteSpace(json)) return (null, JournalState.Absent);
+            var j = JsonSerializer.Deserialize<Journal>(json, JournalJsonOpts);
             // A file holding the JSON literal null deserializes to null and is Unreadable, not
             // Absent.
             return j is null ? (null, JournalState.Unreadable) : (j, JournalState.Readable);
