@@ -3,7 +3,7 @@ using RemoteDesk.Agent.Capture;
 namespace RemoteDesk.Agent;
 
 /// <summary>
-/// Verifies the in-host cross-desktop follow rework without touching
+/// Verifies the in-host cross-desktop follow without touching
 /// privileged state (no profile loads, no impersonation):
 ///  * <see cref="DesktopBoundLoop"/>: continuation thread-pinning — every
 ///    await continuation after a dispatched await must resume on ONE

@@ -80,10 +80,10 @@ public static class StreamSelfTest
         Check(congested.MaxConcurrentSends <= 1, $"congested: never more than one send in flight (max {congested.MaxConcurrentSends}) — no backlog");
         // 55 is the default quality and 30 the floor, as asserted in the healthy and budget
         // scenarios.
-        Check(congested.Quality < 55,
-            $"congested: JPEG quality adapted DOWN ({55L} -> {congested.Quality})");
-        Check(congested.Quality >= 30,
-            $"congested: quality respected the floor ({30L})");
+        Check(congested.Quality < ScreenSession.DefaultStreamQuality,
+            $"congested: JPEG quality adapted DOWN ({ScreenSession.DefaultStreamQuality} -> {congested.Quality})");
+        Check(congested.Quality >= ScreenSession.MinStreamQuality,
+            $"congested: quality respected the floor ({ScreenSession.MinStreamQuality})");
         Check(congested.FramesSent > 0, $"congested: frames still flowed ({congested.FramesSent} sent) — degraded, not dead");
 
         // -------- 2. Healthy send path --------
@@ -99,7 +99,7 @@ public static class StreamSelfTest
 
         // Two skips are tolerated for timer jitter.
         Check(healthy.Skipped <= 2, $"healthy: (almost) no ticks skipped ({healthy.Skipped})");
-        Check(healthy.Quality == 55, $"healthy: quality held at the default ({healthy.Quality})");
+        Check(healthy.Quality == ScreenSession.DefaultStreamQuality, $"healthy: quality held at the default ({healthy.Quality})");
         // The block moves every frame, so each processed tick must produce at least one frame.
         Check(healthy.FramesSent >= healthy.Processed, $"healthy: every processed tick's frames went out ({healthy.FramesSent} frames / {healthy.Processed} ticks)");
 
@@ -127,7 +127,7 @@ public static class StreamSelfTest
             $"quality end={recovery.Quality} (after congestion: {qualityAfterCongestion})");
 
         // Must be ≥ 0 to prove the switch really ran; −1 means the callback never fired.
-        Check(qualityAfterCongestion >= 0 && qualityAfterCongestion < 55,
+        Check(qualityAfterCongestion >= 0 && qualityAfterCongestion < ScreenSession.DefaultStreamQuality,
             $"recovery: quality had dropped during congestion ({qualityAfterCongestion})");
         Check(recovery.Quality > qualityAfterCongestion,
             $"recovery: quality stepped back UP once the send path kept up ({qualityAfterCongestion} -> {recovery.Quality})");
@@ -159,7 +159,7 @@ public static class StreamSelfTest
             $"budget: held near the {budgetOptions.TargetMbps} Mbit/s target ({observedMbps:0.00} Mbit/s observed — burst allowance included)");
         Check(observedMbps >= 0.8,
             $"budget: stream stayed alive, not starved ({observedMbps:0.00} Mbit/s observed)");
-        Check(budget.Quality == 30,
+        Check(budget.Quality == ScreenSession.MinStreamQuality,
             $"budget: quality adapted down to the floor first ({budget.Quality})");
         Check(budget.CurrentFps < budgetOptions.MaxFps,
             $"budget: frame rate was shed once quality was floored ({budgetOptions.MaxFps} -> {budget.CurrentFps} fps)");
@@ -209,17 +209,17 @@ public static class StreamSelfTest
             capturedPayloads: payloads);
 
         // Only headers are parsed; the JPEG bytes stay encoded and are sized with DecodeJpegSize.
-        var monitorDown = payloads.Select(p => FrameCodec.DecodeScreen(p, decodeImage: false)).ToList();
+        var headersDown = payloads.Select(p => FrameCodec.DecodeScreen(p, decodeImage: false)).ToList();
         // Frame kinds: 1 = keyframe, 2 = tile.
-        var keyDown = monitorDown.Where(h => h.FrameKind == 1).ToList();
-        var tilesDown = monitorDown.Where(h => h.FrameKind == 2).ToList();
-        log($"  ticks processed={down.Processed} keyframes={keyDown.Count} tiles={tilesDown.Count} " +
+        var keyframesDown = headersDown.Where(h => h.FrameKind == 1).ToList();
+        var tilesDown = headersDown.Where(h => h.FrameKind == 2).ToList();
+        log($"  ticks processed={down.Processed} keyframes={keyframesDown.Count} tiles={tilesDown.Count} " +
             $"({down.BytesSent / 1024} KB)");
 
-        Check(keyDown.Count >= 1, $"downscale: a keyframe was sent ({keyDown.Count})");
-        if (keyDown.Count >= 1)
+        Check(keyframesDown.Count >= 1, $"downscale: a keyframe was sent ({keyframesDown.Count})");
+        if (keyframesDown.Count >= 1)
         {
-            var k = keyDown[0];
+            var k = keyframesDown[0];
             Check(k.X == 0 && k.Y == 0 && k.W == 3840 && k.H == 2160,
                 $"downscale: keyframe header carries the REAL monitor rect ({k.W}x{k.H})");
             var (jw, jh) = DecodeJpegSize(k.Image);

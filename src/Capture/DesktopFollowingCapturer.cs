@@ -5,7 +5,7 @@ namespace RemoteDesk.Agent.Capture;
 // Capturer that survives desktop switches: frames go through GDI while the input
 // desktop is secure (DXGI Desktop Duplication cannot see it), and GDI also takes
 // over whenever the primary backend fails to capture.
-public sealed class DesktopFollowingCapturer : ICapturer, IDisposable, IDirtyRegionCapturer
+public sealed class DesktopFollowingCapturer : ICapturer, IDirtyRegionCapturer
 {
     private readonly ICapturer _primary;
     private readonly GdiCapturer _gdi;

@@ -24,7 +24,7 @@ namespace RemoteDesk.Agent.Capture;
 ///
 /// Frames are returned as independent 32bpp BGRA System.Drawing.Bitmaps.
 /// </summary>
-public sealed class DxgiCapturer : ICapturer, IDisposable, IDirtyRegionCapturer
+public sealed class DxgiCapturer : ICapturer, IDirtyRegionCapturer
 {
     /// <summary>
     /// Each AcquireNextFrame call blocks at most this long, so a first-frame refresh can wait about
@@ -262,7 +262,7 @@ public sealed class DxgiCapturer : ICapturer, IDisposable, IDirtyRegionCapturer
         }
 
         // Reached only when every attempt ended in a first-frame timeout or an acquire failure.
-        OnCaptureFailure(o, firstFrame ? "no frame produced yet (" + "DXGI_ERROR_WAIT_TIMEOUT)" : "repeated acquire failures");
+        OnCaptureFailure(o, firstFrame ? "no frame produced yet (DXGI_ERROR_WAIT_TIMEOUT)" : "repeated acquire failures");
     }
 
     /// <summary>
@@ -313,8 +313,7 @@ public sealed class DxgiCapturer : ICapturer, IDisposable, IDirtyRegionCapturer
     {
         // Duplication rects are output-relative, so the whole-output rectangle starts at the
         // origin, not at the desktop position.
-        int ox = 0, oy = 0;
-        var whole = new Rectangle(ox, oy, o.Desktop.Width, o.Desktop.Height);
+        var whole = new Rectangle(0, 0, o.Desktop.Width, o.Desktop.Height);
         // Several presents were merged into this acquisition, so the whole output is reported
         // dirty instead of reading the rects.
         if (info.AccumulatedFrames > 1) { o.DirtyRegions = new[] { whole }; return; }

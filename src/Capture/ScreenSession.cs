@@ -41,7 +41,7 @@ public sealed class ScreenSession
     private const double BurstSeconds = 2.0;          // byte-budget burst capacity, in seconds of TargetMbps
 
     private readonly ICapturer _capturer;
-    private readonly MonitorInfo[] _monitors;                              // root-relative rects (parallel to _encoders)
+    private readonly MonitorInfo[] _monitors;                              // root-relative rects (parallel to the per-monitor arrays)
     private readonly Func<Frame, CancellationToken, Task> _send;
     private readonly Action<string> _log;
     private readonly StreamOptions _opt;
@@ -133,7 +133,7 @@ public sealed class ScreenSession
         // at 2,000,000.
         _targetBytesPerSec = _opt.TargetMbps <= 0 ? 0 : _opt.TargetMbps * 1_000_000.0 / 8.0;
         // The startup keyframes draw on this full bucket.
-        _budgetTokens = 2.0 * _targetBytesPerSec;               // start full: first frames are free
+        _budgetTokens = BurstSeconds * _targetBytesPerSec;      // start full: first frames are free
         _lastRefillAt = Environment.TickCount64;
         _encW = new int[_monitors.Length];
         _encH = new int[_monitors.Length];
@@ -197,11 +197,11 @@ public sealed class ScreenSession
         using var full = _capturer.CaptureMonitor(mon);
         var bmp = GetEncoded(index, full);
 
-        var scratch = _prev[index];
+        var prev = _prev[index];
         // A keyframe becomes the new diff baseline, so later tiles are relative to exactly what
         // the client just received.
-        _prevStride[index] = LockInto(bmp, ref scratch);
-        _prev[index] = scratch;
+        _prevStride[index] = LockInto(bmp, ref prev);
+        _prev[index] = prev;
 
         // A keyframe (connect / monitor (re-)subscribe / resync) is where the user is actively waiting, so it
         // is encoded at least at the keyframe floor — and never BELOW the current delta quality.
@@ -384,7 +384,7 @@ public sealed class ScreenSession
         // Refill is proportional to elapsed ms and capped at two seconds' worth, so a long idle
         // period can't bank an unbounded burst.
         _budgetTokens = Math.Min(_budgetTokens + _targetBytesPerSec * dt / 1000.0,
-                                 2.0 * _targetBytesPerSec);
+                                 BurstSeconds * _targetBytesPerSec);
     }
 
     private void ConsumeBudget(long bytes)
@@ -404,7 +404,7 @@ public sealed class ScreenSession
         Interlocked.Increment(ref _ticksSkipped);
         _consecutiveHealthy = 0;
         // One skipped tick alone never changes quality or fps.
-        if (++_consecutiveSkips < 2) return;                 // decide on sustained pressure only
+        if (++_consecutiveSkips < SkipsBeforeStepDown) return; // decide on sustained pressure only
         // After acting, another two consecutive skips are needed before the next step.
         _consecutiveSkips = 0;
 
@@ -413,7 +413,7 @@ public sealed class ScreenSession
         // only then does fps drop.
         if (q > _opt.MinQuality)
         {
-            long newQ = Math.Max(_opt.MinQuality, q - 10);
+            long newQ = Math.Max(_opt.MinQuality, q - QualityStepDown);
             Interlocked.Exchange(ref _quality, newQ);
             _log($"stream: over budget / send backed up — dropping stale frames, JPEG quality {q} -> {newQ}");
             return;
@@ -440,7 +440,7 @@ public sealed class ScreenSession
         _consecutiveSkips = 0;
         // The threshold scales with fps so it always means about four seconds: 120 processed ticks
         // at 30 fps, 60 at 15. Max(1, …) keeps it positive even at 0 fps.
-        if (++_consecutiveHealthy < 4 * Math.Max(1, _currentFps)) return;   // a real "keeping up" verdict
+        if (++_consecutiveHealthy < HealthySecondsBeforeStepUp * Math.Max(1, _currentFps)) return;   // a real "keeping up" verdict
         _consecutiveHealthy = 0;
 
         int fps = _currentFps;
@@ -457,7 +457,7 @@ public sealed class ScreenSession
         long q = Interlocked.Read(ref _quality);
         // Quality rises only once fps is already at its ceiling.
         if (q >= _opt.MaxQuality) return;
-        long newQ = Math.Min(_opt.MaxQuality, q + 5);
+        long newQ = Math.Min(_opt.MaxQuality, q + QualityStepUp);
         Interlocked.Exchange(ref _quality, newQ);
         _log($"stream: keeping up — JPEG quality {q} -> {newQ}");
     }
@@ -622,9 +622,9 @@ public sealed class ScreenSession
             // on the canvas edge inside the mask.
             int cl = Math.Clamp(tLeft / TileSize, 0, cols - 1);
             int cr = Math.Clamp((tRight - 1) / TileSize, 0, cols - 1);
-            int ct2 = Math.Clamp(tTop / TileSize, 0, rows - 1);
+            int ct = Math.Clamp(tTop / TileSize, 0, rows - 1);
             int cb = Math.Clamp((tBottom - 1) / TileSize, 0, rows - 1);
-            for (int ty = ct2; ty <= cb; ty++)
+            for (int ty = ct; ty <= cb; ty++)
                 for (int tx = cl; tx <= cr; tx++)
                     mask[ty * cols + tx] = true;
         }
