@@ -7,7 +7,7 @@ public static class ChatLinkPolicy
     public static bool TryValidate(string url, out ValidatedLink? link)
     {
         link = null;
-        if (string.IsNullOrEmpty(url) || url.Length > 2048)
+        if (string.IsNullOrEmpty(url) || url.Length > ChatText.MaxUrlChars)
         {
             return false;
         }

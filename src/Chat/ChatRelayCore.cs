@@ -70,7 +70,7 @@ public sealed class ChatRelayCore
     public ChatEffects OnServerFrame(ReadOnlySpan<byte> utf8Json)
     {
         var fx = new ChatEffects();
-        if (utf8Json.Length == 0 || utf8Json.Length > 16384)
+        if (utf8Json.Length == 0 || utf8Json.Length > ChatText.MaxFrameBytes)
         {
             _log($"chat: dropped CHAT frame of {utf8Json.Length} bytes");
             return fx;
@@ -120,8 +120,8 @@ public sealed class ChatRelayCore
         // refreshes name and org.
         if (_conv != conv) ResetLocked(fx);
         _conv = conv;
-        _name = ChatText.CleanLine(Str(root, "name"), 40);
-        _org = ChatText.CleanLine(Str(root, "org"), 40);
+        _name = ChatText.CleanLine(Str(root, "name"), ChatText.MaxNameChars);
+        _org = ChatText.CleanLine(Str(root, "org"), ChatText.MaxNameChars);
         _closed = false;
         _replyBlocked = false;
         // A reopen cancels any close grace still running.
@@ -152,12 +152,12 @@ public sealed class ChatRelayCore
         if (m.TryGetProperty("from", out var from) && from.ValueKind == JsonValueKind.Object)
         {
             kind = Str(from, "kind") ?? "";
-            name = ChatText.CleanLine(Str(from, "name"), 40);
+            name = ChatText.CleanLine(Str(from, "name"), ChatText.MaxNameChars);
         }
         if (kind != "operator" && kind != "customer") return;
 
         var text = Str(m, "text") ?? "";
-        var bare = ChatText.Clean(text, 2000);
+        var bare = ChatText.Clean(text, ChatText.MaxMessageChars);
         // A message that cleans down to nothing is dropped entirely, not stored empty.
         if (bare.Length == 0) return;
 
@@ -184,7 +184,7 @@ public sealed class ChatRelayCore
         // Eviction keeps at most 50 messages. The dictionary is sorted, so First() is always the
         // lowest seq; the 51st insert drops the oldest. Its unseen and ack bookkeeping goes with
         // it, so no status is ever flushed for a line no longer held.
-        while (_msgs.Count > 50)
+        while (_msgs.Count > ChatText.MaxTranscript)
         {
             var drop = _msgs.Keys.First();
             _msgs.Remove(drop); _unseen.Remove(drop); _desired.Remove(drop); _reported.Remove(drop);
@@ -241,7 +241,7 @@ public sealed class ChatRelayCore
         var msg = new Msg(seq, "", "customer", "", text, _now().ToUniversalTime().ToString("o"), "[]");
         _msgs[seq] = msg;
         if (seq > _lastSeq) _lastSeq = seq;
-        while (_msgs.Count > 50)
+        while (_msgs.Count > ChatText.MaxTranscript)
         {
             var drop = _msgs.Keys.First();
             _msgs.Remove(drop); _unseen.Remove(drop); _desired.Remove(drop); _reported.Remove(drop);
@@ -287,8 +287,8 @@ public sealed class ChatRelayCore
         if (!ChatText.IsValidId(id)) return;
         if (_conv != id) ResetLocked(fx);
         _conv = id;
-        _name = ChatText.CleanLine(Str(conv, "name"), 40);
-        _org = ChatText.CleanLine(Str(conv, "org"), 40);
+        _name = ChatText.CleanLine(Str(conv, "name"), ChatText.MaxNameChars);
+        _org = ChatText.CleanLine(Str(conv, "org"), ChatText.MaxNameChars);
         var status = Str(conv, "status");
         // Only "open" reopens; any other status leaves the closed and blocked flags as they were.
         if (status == "open") { _closed = false; _replyBlocked = false; fx.CancelCloseTimer = true; }
@@ -296,17 +296,17 @@ public sealed class ChatRelayCore
 
         if (root.TryGetProperty("messages", out var msgs) && msgs.ValueKind == JsonValueKind.Array)
         {
-            var capacity = 0;
+            var examined = 0;
             foreach (var m in msgs.EnumerateArray())
             {
                 // At most 50 entries are looked at, and non-object entries count toward the limit.
-                if (++capacity > 50) break;
+                if (++examined > ChatText.MaxTranscript) break;
                 if (m.ValueKind == JsonValueKind.Object) InsertMsg(m, fx);
             }
         }
         // lastSeq may move past the highest message held, so the next hello reports what the
         // server already has.
-        if (ChatText.TryGetLong(root, "lastSeq", out var ls) && ls > _lastSeq) _lastSeq = ls;
+        if (ChatText.TryGetLong(root, "lastSeq", out var serverLastSeq) && serverLastSeq > _lastSeq) _lastSeq = serverLastSeq;
         // Close runs after the messages are inserted: an unread close resets, wiping what this
         // sync just added.
         if (status == "closed" && !_closed) CloseLocked(fx);
@@ -318,7 +318,7 @@ public sealed class ChatRelayCore
     public ChatEffects OnHelperFrame(ReadOnlySpan<byte> utf8Json)
     {
         var fx = new ChatEffects();
-        if (utf8Json.Length == 0 || utf8Json.Length > 16384) return fx;
+        if (utf8Json.Length == 0 || utf8Json.Length > ChatText.MaxFrameBytes) return fx;
         try
         {
             using var doc = JsonDocument.Parse(utf8Json.ToArray());
@@ -373,7 +373,7 @@ public sealed class ChatRelayCore
         if (!_tunnelUp) { fx.ToHelper.Add(RejectJson(_conv, "offline")); return; }
         if (_replyBlocked) { fx.ToHelper.Add(RejectJson(_conv, "unsupported")); return; }
 
-        var text = ChatText.Clean(Str(root, "text"), 1000).Trim();
+        var text = ChatText.Clean(Str(root, "text"), ChatText.MaxReplyChars).Trim();
         // A blank reply is dropped without any reject.
         if (text.Length == 0) return;
 

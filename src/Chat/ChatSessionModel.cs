@@ -56,8 +56,8 @@ public sealed class ChatSessionModel
             return string.IsNullOrWhiteSpace(Org) ? who : $"{who} - {Org}";
         }
     }
-    /// <summary>Composer state: enabled only while the chat is open AND reply_ok (cw3
-    /// refresh_controls); otherwise the shell shows <see cref="ComposerHint"/>.</summary>
+    /// <summary>Composer state: enabled only while the chat is open AND reply_ok
+    /// (refresh_controls); otherwise the shell shows <see cref="ComposerHint"/>.</summary>
     public bool ComposerEnabled => Phase == ChatPhase.Open && ReplyOk;
     public string ComposerHint => Phase switch
     {
@@ -114,7 +114,7 @@ public sealed class ChatSessionModel
         var conv = Str(r, "conv");
         // An invalid id (null, empty, over 64 chars, or outside [A-Za-z0-9_-]) ignores the whole
         // frame, header included.
-        if (!ChatText.IsValidId(conv)) return ChatChange.None;  // cw3 cwin.cpp:1332-1334
+        if (!ChatText.IsValidId(conv)) return ChatChange.None;  // cwin.cpp:1332-1334
         var c = ChatChange.Header;
         // Reset also sets Phase to None and zeroes both seen watermarks, so the new conv gets
         // fresh receipts and the Phase check below opens it.
@@ -133,7 +133,7 @@ public sealed class ChatSessionModel
 
     private ChatChange Msg(JsonElement r)
     {
-        if (Phase == ChatPhase.None) return ChatChange.None;  // cw3 cwin.cpp:1335-1336
+        if (Phase == ChatPhase.None) return ChatChange.None;  // cwin.cpp:1335-1336
         // Seq must be a positive integer. TakeSeenReports uses 0 to mean "no operator line", so a
         // Seq of 0 could never be reported.
         if (!ChatText.TryGetLong(r, "seq", out var seq) || seq <= 0) return ChatChange.None;  // :1337-1338
@@ -164,7 +164,7 @@ public sealed class ChatSessionModel
         if (fromOperator && r.TryGetProperty("links", out var linksEl))
             links = ChatText.ParseLinks(linksEl, text, textUnchanged: string.Equals(raw, text, StringComparison.Ordinal));
 
-        // ts may be garbage but is never fatal (cw3 cwin.cpp:1351-1354).
+        // ts may be garbage but is never fatal (cwin.cpp:1351-1354).
         var time = _now();
         // Parsed times are converted to local time to match the default clock.
         if (Str(r, "ts") is { } ts && DateTimeOffset.TryParse(ts, out var parsed)) time = parsed.LocalDateTime;
@@ -203,7 +203,7 @@ public sealed class ChatSessionModel
         return ChatChange.Header | ChatChange.Ended;
     }
 
-    /// <summary>cw4 cwin.cpp rx_clear (1368-1377): wipe the whole session; with no chat showing it is
+    /// <summary>cwin.cpp rx_clear (1368-1377): wipe the whole session; with no chat showing it is
     /// a no-op (a stray must not open one).</summary>
     private ChatChange Clear()
     {
@@ -213,7 +213,7 @@ public sealed class ChatSessionModel
         return ChatChange.Cleared;
     }
 
-    /// <summary>cw4 cwin.cpp rx_state (1378-1386): conv filter, flip-detection; the notice clears when
+    /// <summary>cwin.cpp rx_state (1378-1386): conv filter, flip-detection; the notice clears when
     /// replies become available again (unknown or absent ⇒ false, deliberately).</summary>
     private ChatChange State(JsonElement r)
     {
@@ -228,7 +228,7 @@ public sealed class ChatSessionModel
         return ChatChange.Header;
     }
 
-    /// <summary>cw4 cwin.cpp rx_reject (1387-1401): mapped notice; an unknown reason reads as an
+    /// <summary>cwin.cpp rx_reject (1387-1401): mapped notice; an unknown reason reads as an
     /// ended chat.</summary>
     private ChatChange Reject(JsonElement r)
     {
@@ -279,7 +279,7 @@ public sealed class ChatSessionModel
         return last > _displayedReported || (foreground && last > _readReported);
     }
 
-    /// <summary>The one build_chat_reply body (cw3 cwin.cpp:1168-1180): null unless the composer
+    /// <summary>The one build_chat_reply body (cwin.cpp:1168-1180): null unless the composer
     /// is enabled and the sanitized text is non-empty.</summary>
     public string? BuildReply(string rawText)
     {

@@ -20,7 +20,7 @@ public static class ChatText
     /// </summary>
     public const int MaxFrameBytes = 16 * 1024;   // broker json.cpp:375-378 / controller cwin.cpp:1326-1330
     public const int MaxMessageChars = 2000;      // broker CHAT_MAX
-    public const int MaxReplyChars = 1000;        // cw3 types.h:516
+    public const int MaxReplyChars = 1000;        // types.h:516
     /// <summary>
     /// Number of lines kept. The lowest Seqs are dropped first.
     /// </summary>
@@ -30,7 +30,7 @@ public static class ChatText
     public const int MaxUrlChars = 2048;
     public const int MaxIdChars = 64;             // broker kMaxId
 
-    /// <summary>cw3 sanitize_chat_text: CR/LF/CRLF and U+2028/U+2029 -> '\n'; '\t' -> ' '; drop other
+    /// <summary>sanitize_chat_text: CR/LF/CRLF and U+2028/U+2029 -> '\n'; '\t' -> ' '; drop other
     /// C0/C1 controls; drop Unicode format + bidi-control chars (BOM, ZWSP/ZWNJ/ZWJ, LRM/RLM, ALM,
     /// U+202A–202E, U+2060–206F, U+FFF9–FFFB, U+00AD); drop lone surrogates; keep the rest; caller
     /// caps — max counts KEPT chars, stops at the first overflowing *source* char, and a surrogate
@@ -70,7 +70,7 @@ public static class ChatText
         return kept.ToString();
     }
 
-    /// <summary>cw3 clean_chat_name (cwin.cpp:1112-1128): Clean(max), remaining line breaks -> spaces,
+    /// <summary>clean_chat_name (cwin.cpp:1112-1128): Clean(max), remaining line breaks -> spaces,
     /// then trimmed.</summary>
     public static string CleanLine(string? input, int max)
     {
@@ -87,7 +87,7 @@ public static class ChatText
         c is >= '\u200B' and <= '\u200F' or >= '\u202A' and <= '\u202E' or >= '\u2060' and <= '\u206F'
             or '\u061C' or '\uFEFF' or >= '\uFFF9' and <= '\uFFFB' or '\u00AD';
 
-    /// <summary>cw3 try_getlong: absent / non-object / non-integral → false, value 0.</summary>
+    /// <summary>try_getlong: absent / non-object / non-integral → false, value 0.</summary>
     public static bool TryGetLong(JsonElement obj, string name, out long value)
     {
         value = 0;
@@ -99,7 +99,7 @@ public static class ChatText
                && v.TryGetInt64(out value);
     }
 
-    /// <summary>cw3 valid_conv_id: 1..64 chars, each [A-Za-z0-9_-].</summary>
+    /// <summary>valid_conv_id: 1..64 chars, each [A-Za-z0-9_-].</summary>
     public static bool IsValidId(string? id)
     {
         if (string.IsNullOrEmpty(id) || id.Length > MaxIdChars) return false;
@@ -108,7 +108,7 @@ public static class ChatText
         return true;
     }
 
-    /// <summary>cw4 link_spans: up to 5 ascending valid spans — start ≥ 0, end > start,
+    /// <summary>link_spans: up to 5 ascending valid spans — start ≥ 0, end > start,
     /// end ≤ text.Length, start ≥ previous end, not surrogate-split, url passes the link policy,
     /// host matches when present. A failing span is skipped and its text stays plain; a changed
     /// text gets no links at all. Indices are UTF-16 code units.</summary>
@@ -130,7 +130,7 @@ public static class ChatText
                 || start < 0 || end <= start || end > text.Length
                 || !ChatLinkPolicy.TryValidate(urlEl.GetString(), out var checkedLink)
                 || checkedLink is null) continue;
-            // Host, when present, must match ignoring ASCII case (cw3 ascii_ieq, cwin.cpp:43-48).
+            // Host, when present, must match ignoring ASCII case (ascii_ieq, cwin.cpp:43-48).
             if (l.TryGetProperty("host", out var hostEl) && hostEl.ValueKind == JsonValueKind.String
                 && !string.Equals(hostEl.GetString(), checkedLink.Host, StringComparison.OrdinalIgnoreCase)) continue;
             // Spans are not reordered. One starting before the previous kept end is skipped.

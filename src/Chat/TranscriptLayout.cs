@@ -103,44 +103,44 @@ public sealed class TranscriptLayout
             y += lh;
         }
 
-        var i2 = 0;
-        while (i2 < text.Length)
+        var start = 0;
+        while (start < text.Length)
         {
-            if (text[i2] == '\n')
+            if (text[start] == '\n')
             {
                 NewLine();
-                i2++;
+                start++;
                 continue;
             }
 
-            var isSpace = text[i2] == ' ';
-            var j = i2 + 1;
+            var isSpace = text[start] == ' ';
+            var j = start + 1;
             // A token is a maximal run of only spaces or only non-spaces that stays inside a
             // single link, so a link edge always ends a token.
-            while (j < text.Length && text[j] != '\n' && (text[j] == ' ') == isSpace && links[j] == links[i2])
+            while (j < text.Length && text[j] != '\n' && (text[j] == ' ') == isSpace && links[j] == links[start])
             {
                 j++;
             }
 
-            var token = text.Substring(i2, j - i2);
-            var linkRef = links[i2] >= 0 ? line.Links[links[i2]] : null;
+            var token = text.Substring(start, j - start);
+            var linkRef = links[start] >= 0 ? line.Links[links[start]] : null;
             var w = measure(token);
 
             if (isSpace)
             {
                 if (x == 0)
                 {
-                    i2 = j; // drop a space that lands at a wrapped line's start
+                    start = j; // drop a space that lands at a wrapped line's start
                 }
                 else if (x + w > maxW)
                 {
                     NewLine();
-                    i2 = j; // and at a wrap boundary
+                    start = j; // and at a wrap boundary
                 }
                 else
                 {
                     x += w;
-                    i2 = j;
+                    start = j;
                 }
 
                 continue;
@@ -197,7 +197,7 @@ public sealed class TranscriptLayout
                 }
             }
 
-            i2 = j;
+            start = j;
         }
 
         // An empty text still yields one line of height.

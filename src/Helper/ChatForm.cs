@@ -41,7 +41,7 @@ internal sealed class ChatForm : Form
     {
         Dock = DockStyle.Fill,
         Multiline = true,
-        MaxLength = 1000,
+        MaxLength = ChatText.MaxReplyChars,
         ScrollBars = ScrollBars.Vertical,
         AcceptsReturn = false,
     };
@@ -94,7 +94,7 @@ internal sealed class ChatForm : Form
         _title.Padding = new Padding(10, 0, 8, 0);
         _notice.Padding = new Padding(10, 0, 8, 0);
 
-        var typeLabel = new Label
+        var disclosureLabel = new Label
         {
             Text = "Messages in this window are visible to your IT provider.",
             Dock = DockStyle.Fill,
@@ -126,7 +126,7 @@ internal sealed class ChatForm : Form
         layout.Controls.Add(_transcript, 0, 1);
         layout.Controls.Add(_notice, 0, 2);
         layout.Controls.Add(composer, 0, 3);
-        layout.Controls.Add(typeLabel, 0, 4);
+        layout.Controls.Add(disclosureLabel, 0, 4);
         Controls.Add(layout);
 
         _send.Click += (_, _) => Safe(SendReply);
