@@ -54,18 +54,18 @@ public static class ScreenshotEncoder
                 if (bytes.Length <= capBytes) return (bytes, img.Width, img.Height);
                 // Quality drops by 15 and never goes below 30. Once at 30, nq equals q and the
                 // loop stops after that single encode.
-                int nq = Math.Max(30, q - 15);
+                int nq = Math.Max(ScreenshotLimits.MinQuality, q - 15);
                 if (nq == q) break;
                 q = nq;
             }
             // Shrink by a quarter, e.g. 1920, 1440, 1080, 810, 607, 455, 341. The next step, 255,
             // is under 320, so the method returns null.
             int next = (int)(dim * 0.75);
-            if (next < 320 || next >= dim)
+            if (next < ScreenshotLimits.MinMaxDim || next >= dim)
                 return null;
             dim = next;
             // Smaller sizes start straight at quality 30, so each gets exactly one encode.
-            quality = 30;
+            quality = ScreenshotLimits.MinQuality;
         }
     }
 

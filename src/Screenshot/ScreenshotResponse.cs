@@ -60,7 +60,7 @@ public static class ScreenshotResponse
         try
         {
             // Payloads over 8 MiB are rejected before any parsing.
-            if (payload.Length == 0 || payload.Length > 8388608) return false;
+            if (payload.Length == 0 || payload.Length > 8 * 1024 * 1024) return false;
             using var doc = JsonDocument.Parse(payload);
             var root = doc.RootElement;
             if (root.ValueKind != JsonValueKind.Object) return false;

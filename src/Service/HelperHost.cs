@@ -175,7 +175,7 @@ internal sealed class HelperHost
         if (!OperatingSystem.IsWindows()) return new ScreenshotFacts(!string.IsNullOrEmpty(Environment.UserName), false, false);
         uint? session = HelperLauncher.UserSession();
         string? name = DesktopNative.InputDesktopName();
-        return new ScreenshotFacts(session != null, session is { } l && SessionNative.SessionLocked(l),
+        return new ScreenshotFacts(session != null, session is { } s && SessionNative.SessionLocked(s),
             string.Equals(name, "Winlogon", StringComparison.OrdinalIgnoreCase));
     }
 }

@@ -81,10 +81,10 @@ namespace RemoteDesk.Agent.Tools
                 var sw = Stopwatch.StartNew();
                 while (sw.ElapsedMilliseconds < ms)
                 {
-                    var ex = FramesFor(jobId).FirstOrDefault(f => f.GetProperty("event").GetString() == "exit");
+                    var exit = FramesFor(jobId).FirstOrDefault(f => f.GetProperty("event").GetString() == "exit");
                     // FirstOrDefault on a struct returns a default JsonElement whose ValueKind is
                     // Undefined, so only an Object means an exit frame was found.
-                    if (ex.ValueKind == System.Text.Json.JsonValueKind.Object) return ex;
+                    if (exit.ValueKind == System.Text.Json.JsonValueKind.Object) return exit;
                     await Task.Delay(100);
                 }
                 return null;
@@ -147,13 +147,13 @@ namespace RemoteDesk.Agent.Tools
                 catch { }
             }
 
-            // ------------------------------------------------------------------- existing coverage
+            // ------------------------------------------- run, dedupe, timeout, cancel, bounded output
             await StartJob("t-ok", "Write-Output hello; exit 3");
-            var ok1 = await ExitOf("t-ok");
-            Check("normal run: exited/3/not truncated", ok1 != null &&
-                ok1!.Value.GetProperty("reason").GetString() == "exited" &&
-                ok1!.Value.GetProperty("exitCode").GetInt32() == 3 &&
-                !ok1!.Value.GetProperty("truncated").GetBoolean());
+            var okExit = await ExitOf("t-ok");
+            Check("normal run: exited/3/not truncated", okExit != null &&
+                okExit.Value.GetProperty("reason").GetString() == "exited" &&
+                okExit.Value.GetProperty("exitCode").GetInt32() == 3 &&
+                !okExit.Value.GetProperty("truncated").GetBoolean());
             Check("normal run: stdout label + data", FramesFor("t-ok").Any(f =>
                 f.GetProperty("event").GetString() == "output" &&
                 f.GetProperty("stream").GetString() == "stdout" &&
@@ -176,10 +176,10 @@ namespace RemoteDesk.Agent.Tools
             int pingsBefore = Process.GetProcessesByName("ping").Length;
             await StartJob("t-timeout", "ping -n 120 127.0.0.1 | Out-Null", timeoutMs: 3000);
             var sw = Stopwatch.StartNew();
-            var to1 = await ExitOf("t-timeout");
-            Check("timeout: reason=timeout exit=-1", to1 != null &&
-                to1!.Value.GetProperty("reason").GetString() == "timeout" &&
-                to1!.Value.GetProperty("exitCode").GetInt32() == -1, $"(after {sw.ElapsedMilliseconds} ms)");
+            var timeoutExit = await ExitOf("t-timeout");
+            Check("timeout: reason=timeout exit=-1", timeoutExit != null &&
+                timeoutExit.Value.GetProperty("reason").GetString() == "timeout" &&
+                timeoutExit.Value.GetProperty("exitCode").GetInt32() == -1, $"(after {sw.ElapsedMilliseconds} ms)");
             // The pause gives the tree kill time to take effect before the ping processes are
             // counted.
             await Task.Delay(1000);
@@ -192,10 +192,10 @@ namespace RemoteDesk.Agent.Tools
             await Task.Delay(2500);
             await StartJob("t-cancel", "Write-Output dup"); // duplicate of an ACTIVE jobId -> ignored
             await CancelJob("t-cancel");
-            var ca1 = await ExitOf("t-cancel");
-            Check("cancel: reason=cancelled exit=-1", ca1 != null &&
-                ca1!.Value.GetProperty("reason").GetString() == "cancelled" &&
-                ca1!.Value.GetProperty("exitCode").GetInt32() == -1);
+            var cancelExit = await ExitOf("t-cancel");
+            Check("cancel: reason=cancelled exit=-1", cancelExit != null &&
+                cancelExit.Value.GetProperty("reason").GetString() == "cancelled" &&
+                cancelExit.Value.GetProperty("exitCode").GetInt32() == -1);
             await Task.Delay(1000);
             Check("cancel: descendant ping killed", Process.GetProcessesByName("ping").Length <= pingsBefore);
             Check("cancel: dup-while-running did not execute",
@@ -224,7 +224,7 @@ namespace RemoteDesk.Agent.Tools
             string? inst1 = okExits.Count > 0 && okExits[okExits.Count - 1].TryGetProperty("instanceId", out var i1) ? i1.GetString() : null;
             string? inst2 = unk.Count > 0 && unk[0].TryGetProperty("instanceId", out var i2) ? i2.GetString() : null;
             Check("exit instanceId: 32-hex, identical across exits of the same process and equal to HELLO's",
-                inst1 != null && inst1!.Length == 32 && inst1!.All(Uri.IsHexDigit) && inst1 == inst2 &&
+                inst1 != null && inst1.Length == 32 && inst1.All(Uri.IsHexDigit) && inst1 == inst2 &&
                 inst1 == TunnelClient.InstanceId);
             int framesAfterCancels;
             lock (sync) framesAfterCancels = frames.Count;
@@ -241,8 +241,8 @@ namespace RemoteDesk.Agent.Tools
             var bigChunks = FramesFor("t-big").Where(f => f.GetProperty("event").GetString() == "output")
                 .Select(f => f.GetProperty("data").GetString()!).ToList();
             long bigTotal = bigChunks.Sum(s => (long)s.Length);
-            Check("bounded: exit truncated=true", big != null && big!.Value.GetProperty("truncated").GetBoolean() &&
-                  big!.Value.GetProperty("reason").GetString() == "exited");
+            Check("bounded: exit truncated=true", big != null && big.Value.GetProperty("truncated").GetBoolean() &&
+                  big.Value.GetProperty("reason").GetString() == "exited");
             // The limit of 8 * 1024 * 1024 + 256 = 8,388,864 chars leaves room for the truncation
             // marker. The marker chunk is also the only one allowed to exceed 8192.
             Check("bounded: <=8192-char chunks (marker excepted) and total <= ~8 MiB",
@@ -332,19 +332,19 @@ namespace RemoteDesk.Agent.Tools
             await Task.Delay(3000);
             int raceFinished = Enumerable.Range(0, 30).Count(i =>
                 FramesFor($"t-race-{i}").Any(f => f.GetProperty("event").GetString() == "exit"));
-            Check($"contain race x{30}: parent exited but ALL jobs still alive (child inside job)",
+            Check("contain race x30: parent exited but ALL jobs still alive (child inside job)",
                 raceFinished == 0, $"({raceFinished} finished early)");
             bool allExit = true, allTimeout = true;
             for (int i = 0; i < 30; i++)
             {
                 // The jobs run concurrently, so after the first wait the rest usually return at
                 // once.
-                var ex = await ExitOf($"t-race-{i}", 60000);
-                if (ex == null) allExit = false;
-                else if (ex.Value.GetProperty("reason").GetString() != "timeout" ||
-                         ex.Value.GetProperty("exitCode").GetInt32() != -1) allTimeout = false;
+                var exit = await ExitOf($"t-race-{i}", 60000);
+                if (exit == null) allExit = false;
+                else if (exit.Value.GetProperty("reason").GetString() != "timeout" ||
+                         exit.Value.GetProperty("exitCode").GetInt32() != -1) allTimeout = false;
             }
-            Check($"contain race x{30}: every job ended reason=timeout exit=-1", allExit && allTimeout);
+            Check("contain race x30: every job ended reason=timeout exit=-1", allExit && allTimeout);
             await Task.Delay(1500);
             int leaked = Process.GetProcessesByName("ping").Length - pingBase;
             Check("contain race: no ping survived the kill", leaked <= 0, $"({leaked} leaked)");
@@ -359,12 +359,12 @@ namespace RemoteDesk.Agent.Tools
                 await Task.Delay(1000);
                 if (FramesFor(id).Any(f => f.GetProperty("event").GetString() == "exit")) { seqOk = false; break; }
                 await CancelJob(id);
-                var ex = await ExitOf(id);
-                if (ex == null || ex.Value.GetProperty("reason").GetString() != "cancelled" ||
-                    ex.Value.GetProperty("exitCode").GetInt32() != -1) { seqOk = false; break; }
+                var exit = await ExitOf(id);
+                if (exit == null || exit.Value.GetProperty("reason").GetString() != "cancelled" ||
+                    exit.Value.GetProperty("exitCode").GetInt32() != -1) { seqOk = false; break; }
             }
             await Task.Delay(1000);
-            Check($"contain race (cancel) x{10}: child always inside the job, cancel kills it",
+            Check("contain race (cancel) x10: child always inside the job, cancel kills it",
                 seqOk && Process.GetProcessesByName("ping").Length - pingBase <= 0);
 
             // ------------------------------------------------------------- containment fail-closed
@@ -384,8 +384,8 @@ namespace RemoteDesk.Agent.Tools
                 // after the wait means something.
                 await Task.Delay(1500); // let the script WRITE the marker if it (wrongly) ran
                 Check("fail closed: reason=error exit=-1",
-                    fex != null && fex!.Value.GetProperty("reason").GetString() == "error" &&
-                    fex!.Value.GetProperty("exitCode").GetInt32() == -1);
+                    fex != null && fex.Value.GetProperty("reason").GetString() == "error" &&
+                    fex.Value.GetProperty("exitCode").GetInt32() == -1);
                 Check("fail closed: script did not run (no marker, no stdout)",
                     !File.Exists(failMarker) && !Output("t-failclosed", "stdout").Contains("ran"));
                 Check("fail closed: clear message on stderr",
@@ -404,7 +404,7 @@ namespace RemoteDesk.Agent.Tools
                     containTree: false);
                 var on = await ExitOf("t-failhook-off");
                 Check("containTree=false ignores the hook: ran normally",
-                    on != null && on!.Value.GetProperty("reason").GetString() == "exited" &&
+                    on != null && on.Value.GetProperty("reason").GetString() == "exited" &&
                     File.Exists(failMarker));
             }
             finally
@@ -431,8 +431,8 @@ namespace RemoteDesk.Agent.Tools
             var cOut = Output("t-lines-contain", "stdout");
             var cErr = Output("t-lines-contain", "stderr");
             Check("contained 2000 lines: exited/7", cEx != null &&
-                cEx!.Value.GetProperty("reason").GetString() == "exited" &&
-                cEx!.Value.GetProperty("exitCode").GetInt32() == 7);
+                cEx.Value.GetProperty("reason").GetString() == "exited" &&
+                cEx.Value.GetProperty("exitCode").GetInt32() == 7);
             // The split on '\n' with RemoveEmptyEntries counts lines. StartsWith checks both the
             // first line and the LF terminator.
             Check("contained 2000 lines: stdout/stderr labelled correctly, 2000 each",
@@ -450,8 +450,8 @@ namespace RemoteDesk.Agent.Tools
             await StartJob("t-contain-exit", "Write-Output hi; exit 3", containTree: true);
             var cxe = await ExitOf("t-contain-exit");
             Check("contained normal run: exited/3 with stdout",
-                cxe != null && cxe!.Value.GetProperty("reason").GetString() == "exited" &&
-                cxe!.Value.GetProperty("exitCode").GetInt32() == 3 &&
+                cxe != null && cxe.Value.GetProperty("reason").GetString() == "exited" &&
+                cxe.Value.GetProperty("exitCode").GetInt32() == 3 &&
                 Output("t-contain-exit", "stdout").Contains("hi"));
 
             // Pipe-close race x50 beside concurrent Process.Start children elsewhere in the process;
@@ -489,12 +489,12 @@ namespace RemoteDesk.Agent.Tools
                 var exw = await ExitOf(id);
                 swr.Stop();
                 slowest = Math.Max(slowest, swr.ElapsedMilliseconds);
-                if (exw == null || exw!.Value.GetProperty("reason").GetString() != "exited" ||
+                if (exw == null || exw.Value.GetProperty("reason").GetString() != "exited" ||
                     !Output(id, "stdout").Contains("hi") || swr.ElapsedMilliseconds > 4000)
                 {
                     raceOk = false;
                     log($"  pipe race iteration {i}: {swr.ElapsedMilliseconds} ms exit=" +
-                        $"{(exw == null ? "none" : exw!.Value.GetRawText())}");
+                        $"{(exw == null ? "none" : exw.Value.GetRawText())}");
                 }
             }
             // Joining first means the pingers list and pingerErr are complete before they are
